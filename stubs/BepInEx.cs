@@ -65,9 +65,7 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
         public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
-        public void LogError(object data) => Console.WriteLine($"[Error  :{SourceName}] {data}");
     }
 }
 
@@ -83,8 +81,7 @@ namespace BepInEx.Configuration
     {
         private readonly ConfigFile _file;
         private T _value;
-        internal ConfigEntry(ConfigFile file, T value) { _file = file; _value = value; DefaultValue = value; }
-        public T DefaultValue { get; }
+        internal ConfigEntry(ConfigFile file, T value) { _file = file; _value = value; }
         public event EventHandler SettingChanged;
 
         public T Value

@@ -8,7 +8,6 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -16,8 +15,6 @@ namespace UnityEngine
         private readonly int _id = ++_nextId;
         internal bool Destroyed;
         public virtual string name { get; set; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         public static implicit operator bool(Object o) => !IsNull(o);
         public static bool operator ==(Object a, Object b)
@@ -85,7 +82,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _active = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
@@ -117,7 +113,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T c) => (c = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.Walk(includeInactive).SelectMany(t => t.gameObject.Components.OfType<T>()).ToArray();
         public T GetComponentInParent<T>()
@@ -142,7 +137,7 @@ namespace UnityEngine
 
         internal GameObject CloneTree(Transform parent, Dictionary<object, object> map)
         {
-            var copy = new GameObject(name) { layer = layer, _active = _active, tag = tag };
+            var copy = new GameObject(name) { layer = layer, _active = _active };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.SetParent(parent);
@@ -167,7 +162,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -193,7 +187,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -209,10 +202,7 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
         public System.Collections.IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
-        public Transform root => _parent == null ? this : _parent.root;
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -231,7 +221,6 @@ namespace UnityEngine
             _parent.Children.Remove(this);
             _parent.Children.Insert(Mathf.Clamp(index, 0, _parent.Children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public bool IsChildOf(Transform other)
         {
@@ -252,16 +241,13 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var local = Quaternion.Inverse(rotation) * (p - position);
@@ -293,7 +279,6 @@ namespace UnityEngine
         public static float deltaTime = 0.02f;
         public static int frameCount;
         public static float unscaledTime => time;
-        public static float fixedDeltaTime => deltaTime;
 
         public static void Advance(float seconds)
         {
@@ -309,14 +294,7 @@ namespace UnityEngine
     public static class Input
     {
         public static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
-        public static Vector3 mousePosition;
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetMouseButton(int button) => Held.Contains(button == 0 ? KeyCode.Mouse0 : KeyCode.Mouse1);
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
     }
 }

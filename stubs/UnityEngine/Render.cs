@@ -34,9 +34,7 @@ namespace UnityEngine
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels(Color[] colors) => System.Array.Copy(colors, _pixels, System.Math.Min(colors.Length, _pixels.Length));
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply() { }
     }
 
@@ -54,10 +52,6 @@ namespace UnityEngine
         public Material sharedMaterial;
         public bool receiveShadows = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
-    }
-
-    public class MeshRenderer : Renderer
-    {
     }
 
     public class LineRenderer : Renderer

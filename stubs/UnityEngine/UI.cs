@@ -37,7 +37,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke()
         {
             foreach (var call in _calls.ToArray()) call();
@@ -61,7 +60,6 @@ namespace UnityEngine.UI
         public Sprite sprite;
         public Type type;
         public float pixelsPerUnitMultiplier = 1f;
-        public float fillAmount = 1f;
     }
 
     public class Selectable : Behaviour
