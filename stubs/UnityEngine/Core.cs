@@ -215,6 +215,18 @@ namespace UnityEngine
             if (worldPositionStays) SetPositionAndRotation(pos, rot);
         }
 
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
+        public Matrix4x4 localToWorldMatrix => new Matrix4x4
+            { c0 = TransformVector(Vector3.right), c1 = TransformVector(Vector3.up), c2 = TransformVector(Vector3.forward), t = position };
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                var o = InverseTransformPoint(Vector3.zero);
+                return new Matrix4x4 { c0 = InverseTransformPoint(Vector3.right) - o, c1 = InverseTransformPoint(Vector3.up) - o,
+                    c2 = InverseTransformPoint(Vector3.forward) - o, t = o };
+            }
+        }
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;

@@ -35,6 +35,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode;
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public void SetPixels(Color[] colors) => System.Array.Copy(colors, _pixels, System.Math.Min(colors.Length, _pixels.Length));
+        public void SetPixels32(Color32[] colors) => SetPixels(System.Array.ConvertAll(colors, c => (Color)c));
         public void Apply() { }
     }
 
