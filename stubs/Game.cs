@@ -270,6 +270,7 @@ public class Game : MonoBehaviour
         foreach (var c in FindObjectsByType<CookingStation>(FindObjectsSortMode.None)) c.UpdateCooking();
         foreach (var f in FindObjectsByType<Fermenter>(FindObjectsSortMode.None)) f.SlowUpdate();
         Player.m_localPlayer?.UpdatePlacementGhost();
+        EndOfFrame();
     }
 }
 

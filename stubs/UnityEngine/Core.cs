@@ -28,7 +28,16 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.Destroyed;
 
-        public static void Destroy(Object o)
+        // As in the engine, Destroy takes effect at the end of the frame (EndOfFrame).
+        private static readonly List<Object> Doomed = new List<Object>();
+        public static void Destroy(Object o) { if (!IsNull(o)) Doomed.Add(o); }
+        public static void EndOfFrame()
+        {
+            var doomed = Doomed.ToList();
+            Doomed.Clear();
+            foreach (var o in doomed) DestroyImmediate(o);
+        }
+        public static void DestroyImmediate(Object o)
         {
             if (IsNull(o)) return;
             if (o is GameObject go) go.DestroyAll();
@@ -36,7 +45,6 @@ namespace UnityEngine
             else o.Destroyed = true;
         }
         public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
@@ -137,7 +145,7 @@ namespace UnityEngine
 
         internal GameObject CloneTree(Transform parent, Dictionary<object, object> map)
         {
-            var copy = new GameObject(name) { layer = layer, _active = _active };
+            var copy = new GameObject(name, transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]) { layer = layer, _active = _active };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.SetParent(parent);
@@ -167,7 +175,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         internal object Copy() => MemberwiseClone();
 
-        internal void Send(string message)
+        public void Send(string message)
         {
             for (var type = GetType(); type != null && type != typeof(Component); type = type.BaseType)
             {

@@ -1,0 +1,137 @@
+// The host's part: loads the plug-in as BepInEx would and builds a small world through the game stand-in.
+using System.IO;
+using System.Linq;
+using BepInEx;
+using JALVATOR.SmelterChests;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public sealed class World
+{
+    public GameObject PluginObject;
+    public Player Player;
+    public Smelter Smelter;
+    public InventoryGui Gui;
+    public static Transform Prefabs;
+
+    public World(string configDir)
+    {
+        Paths.ConfigPath = configDir;
+        Directory.CreateDirectory(configDir);
+        Time.time = 1f;
+        new ZNet();
+        new ZDOMan();
+        Game.m_worldLevel = 0;
+        var root = new GameObject("_GameMain");
+        root.AddComponent<ZNetScene>();
+        root.AddComponent<ObjectDB>();
+        root.AddComponent<ZoneSystem>();
+        new GameObject("Camera").AddComponent<GameCamera>();
+        PluginObject = new GameObject("BepInEx_Manager");
+        PluginObject.AddComponent<Plugin>();
+
+        // Prefabs stay under an inactive holder, so the world's updates skip them and copies come out active.
+        Prefabs = new GameObject("Prefabs").transform;
+        Prefabs.gameObject.SetActive(false);
+        ZNetView.m_forceDisableInit = true;
+        foreach (var (name, shared, stack) in new[] { ("CopperOre", "$item_copperore", 50), ("Copper", "$item_copper", 50),
+                     ("Coal", "$item_coal", 50), ("Wood", "$item_wood", 50), ("Barley", "$item_barley", 50), ("BarleyWine", "$item_barleywine", 10) })
+            Item(name, shared, stack);
+        var smelterPrefab = SmelterPrefab();
+        ZNetView.m_forceDisableInit = false;
+
+        Player = new GameObject("Player").AddComponent<Player>();
+        Gui = BuildGui();
+        Smelter = Object.Instantiate(smelterPrefab, Vector3.zero, Quaternion.identity).GetComponent<Smelter>();
+    }
+
+    public GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name) ?? ObjectDB.instance.GetItemPrefab(name);
+
+    private static GameObject Item(string name, string shared, int stack)
+    {
+        var go = new GameObject(name, typeof(ZNetView), typeof(ItemDrop));
+        go.transform.SetParent(Prefabs);
+        var drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = shared, m_maxStackSize = stack };
+        drop.m_itemData.m_dropPrefab = go;
+        ObjectDB.instance.m_items.Add(go);
+        return go;
+    }
+
+    private static GameObject SmelterPrefab()
+    {
+        var go = new GameObject("smelter", typeof(ZNetView), typeof(BoxCollider), typeof(Piece));
+        go.layer = LayerMask.NameToLayer("piece");
+        var box = go.GetComponent<BoxCollider>();
+        box.center = new Vector3(0f, 1f, 0f);
+        box.size = new Vector3(2f, 2f, 2f);
+        var smelter = go.AddComponent<Smelter>();
+        smelter.m_name = "$piece_smelter";
+        smelter.m_addOreSwitch = Child(go, "add_ore", new Vector3(-1f, 1f, 0f)).AddComponent<Switch>();
+        smelter.m_addWoodSwitch = Child(go, "add_wood", new Vector3(1f, 1f, 0f)).AddComponent<Switch>();
+        smelter.m_outputPoint = Child(go, "output", new Vector3(0f, 0.5f, 1.2f)).transform;
+        smelter.m_fuelItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+        smelter.m_secPerProduct = 10f;
+        smelter.m_conversion.Add(new Smelter.ItemConversion
+        {
+            m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(),
+            m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>(),
+        });
+        go.transform.SetParent(Prefabs);
+        ZNetScene.instance.m_prefabs.Add(go);
+        return go;
+    }
+
+    private static GameObject Child(GameObject parent, string name, Vector3 at)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform);
+        go.transform.localPosition = at;
+        return go;
+    }
+
+    // The inventory window with the parts the station panel copies from it.
+    private InventoryGui BuildGui()
+    {
+        var canvas = new GameObject("Inventory_screen", typeof(RectTransform));
+        var gui = canvas.AddComponent<InventoryGui>();
+        gui.m_animator = canvas.AddComponent<Animator>();
+        var container = new GameObject("Container", typeof(RectTransform));
+        container.transform.SetParent(canvas.transform);
+        new GameObject("Bkg", typeof(RectTransform), typeof(Image)).transform.SetParent(container.transform);
+        gui.m_container = (RectTransform)container.transform;
+        gui.m_containerName = new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        gui.m_containerName.transform.SetParent(container.transform);
+        gui.m_takeAllButton = new GameObject("TakeAll", typeof(RectTransform), typeof(Button), typeof(TextMeshProUGUI)).GetComponent<Button>();
+        gui.m_takeAllButton.transform.SetParent(container.transform);
+        var grid = new GameObject("PlayerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
+        grid.transform.SetParent(canvas.transform);
+        grid.m_inventory = Player.GetInventory();
+        var element = new GameObject("Element", typeof(RectTransform), typeof(InventoryElement), typeof(UIInputHandler));
+        element.transform.SetParent(Prefabs);
+        var cell = element.GetComponent<InventoryElement>();
+        cell.m_icon = new GameObject("icon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        cell.m_icon.transform.SetParent(element.transform);
+        cell.m_amount = new GameObject("amount", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        cell.m_amount.transform.SetParent(element.transform);
+        cell.m_tooltip = element.AddComponent<UITooltip>();
+        grid.m_elementPrefab = element;
+        gui.m_playerGrid = grid;
+        return gui;
+    }
+
+    // One frame: the world updates, then the plug-in's Update runs.
+    public void Frame(float seconds = 0.1f)
+    {
+        Game.Frame(seconds);
+        PluginObject.GetComponent<Plugin>().Send("Update");
+        Object.EndOfFrame();
+    }
+
+    public void Unload()
+    {
+        Object.Destroy(PluginObject);
+        Object.EndOfFrame();
+    }
+}
