@@ -134,4 +134,11 @@ public sealed class World
         Object.Destroy(PluginObject);
         Object.EndOfFrame();
     }
+
+    // Ends this world: every object goes, so the next world starts empty.
+    public void Dispose()
+    {
+        if (PluginObject != null) Unload();
+        foreach (var go in GameObject.Live.Where(g => g.transform.parent == null).ToList()) Object.DestroyImmediate(go);
+    }
 }

@@ -33,9 +33,12 @@ namespace UnityEngine
         public static void Destroy(Object o) { if (!IsNull(o)) Doomed.Add(o); }
         public static void EndOfFrame()
         {
-            var doomed = Doomed.ToList();
-            Doomed.Clear();
-            foreach (var o in doomed) DestroyImmediate(o);
+            while (Doomed.Count > 0)
+            {
+                var o = Doomed[0];
+                Doomed.RemoveAt(0);
+                DestroyImmediate(o);
+            }
         }
         public static void DestroyImmediate(Object o)
         {
@@ -86,7 +89,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        internal static readonly List<GameObject> Live = new List<GameObject>();
+        public static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
         private bool _active = true;
         public int layer;

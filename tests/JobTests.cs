@@ -1,0 +1,142 @@
+// One short test per job, through the plug-in as the host loads it into the stand-in world.
+using System;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using JALVATOR.SmelterChests;
+using JALVATOR.SmelterChests.UI;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class JobTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "smelterchests-tests-" + Guid.NewGuid().ToString("N"));
+    private World _world;
+
+    private World Start(bool window = true)
+    {
+        _world = new World(_dir);
+        ModConfig.Window.Value = window;
+        return _world;
+    }
+
+    public void Dispose()
+    {
+        _world?.Dispose();
+        SmelterState.ResetStations();
+        StationChests.ResetChests();
+        Localization.instance = new Localization();
+        if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+    }
+
+    private static bool PanelShown() => GameObject.Live.Any(g => g.name == "JALVATOR_SmelterChests" && g.activeSelf);
+
+    private static ItemDrop.ItemData Give(World w, string prefab, int count)
+    {
+        var inv = w.Player.GetInventory();
+        inv.AddItem(w.Prefab(prefab), count);
+        return inv.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
+    }
+
+    [Fact]
+    public void StartBindsConfigAndPatchesThenUnloadTearsDown()
+    {
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(Path.Combine(_dir, "jalvator.smelterchests.cfg"), "[General]\nChestStations = charcoal_kiln\n");
+        var w = Start();
+        Assert.Contains("windmill", ModConfig.ChestStations.Value);
+        var update = AccessTools.Method(typeof(Smelter), nameof(Smelter.UpdateSmelter));
+        Assert.Contains("jalvator.smelterchests", Harmony.GetPatchInfo(update).Owners);
+        Assert.NotNull(w.Smelter.GetComponent<StationBody>());
+        w.Unload();
+        Assert.True(w.Smelter.GetComponent<StationBody>() == null);
+        Assert.DoesNotContain("jalvator.smelterchests", Harmony.GetPatchInfo(update).Owners);
+    }
+
+    [Fact]
+    public void WindowOffClosesThePanelAndStationsResetKnownStations()
+    {
+        var w = Start();
+        Assert.True(w.Smelter.m_addOreSwitch.Interact(w.Player, false, false));
+        Assert.True(PanelShown());
+        ModConfig.Window.Value = false;
+        Assert.False(PanelShown());
+        ModConfig.Stations.Value = "blastfurnace";
+        Assert.False(SmelterState.IsHandled(w.Smelter));
+    }
+
+    [Fact]
+    public void InteractOpensTheWindowAndWalkingAwayClosesIt()
+    {
+        var w = Start();
+        Assert.True(w.Smelter.m_addOreSwitch.Interact(w.Player, false, false));
+        w.Frame();
+        Assert.True(PanelShown());
+        w.Player.transform.position = new Vector3(20f, 0f, 0f);
+        w.Frame();
+        Assert.False(PanelShown());
+    }
+
+    [Fact]
+    public void QuickMovedOreGoesInAndAWrongItemIsRefused()
+    {
+        var w = Start();
+        var ore = Give(w, "CopperOre", 4);
+        var wood = Give(w, "Wood", 2);
+        w.Smelter.m_addOreSwitch.Interact(w.Player, false, false);
+        w.Gui.OnSelectedItem(w.Gui.m_playerGrid, ore, ore.m_gridPos, InventoryGrid.Modifier.Move);
+        w.Gui.OnSelectedItem(w.Gui.m_playerGrid, wood, wood.m_gridPos, InventoryGrid.Modifier.Move);
+        Assert.Equal(4, w.Smelter.GetQueueSize());
+        Assert.Equal(2, w.Player.GetInventory().CountItems("$item_wood"));
+        Assert.Equal(0, w.Player.GetInventory().CountItems("$item_copperore"));
+    }
+
+    [Fact]
+    public void FeederSendsAddsToTheOwnerAndTheyLand()
+    {
+        var w = Start();
+        var ore = Give(w, "CopperOre", 3);
+        Assert.Equal(3, Feeder.AddOre(w.Smelter, w.Player, w.Player.GetInventory(), ore, 3));
+        Assert.Equal(3, w.Smelter.GetQueueSize());
+        Assert.Equal(3, Feeder.QueueSize(w.Smelter, w.Smelter.m_nview.GetZDO()));
+    }
+
+    [Fact]
+    public void SmeltingKeepsBarsInsideWhenKeepIsOn()
+    {
+        var w = Start();
+        var zdo = w.Smelter.m_nview.GetZDO();
+        SmelterState.RequestKeep(w.Smelter, true);
+        w.Smelter.SetFuel(5f);
+        Feeder.AddOre(w.Smelter, w.Player, w.Player.GetInventory(), Give(w, "CopperOre", 2), 2);
+        for (int i = 0; i < 120; i++) w.Frame();
+        Assert.Equal(1, w.Smelter.GetQueueSize());
+        var cells = new string[10];
+        StationCells.Read(zdo, cells);
+        Assert.Contains(cells, c => c != null && c.Contains("Copper") && !c.Contains("Ore"));
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name == "Copper");
+    }
+
+    [Fact]
+    public void TextsFollowTheSelectedLanguageWithEnglishFallback()
+    {
+        Start();
+        var english = Translations.Text("$jalvator_sw_fuel");
+        Localization.instance.m_language = "German";
+        Assert.NotEqual(english, Translations.Text("$jalvator_sw_fuel"));
+        Localization.instance.m_language = "Klingon";
+        Assert.Equal(english, Translations.Text("$jalvator_sw_fuel"));
+    }
+
+    [Fact]
+    public void BodyHoverDropsKeyLinesWhenTheWindowIsOff()
+    {
+        var w = Start(window: false);
+        var body = w.Smelter.GetComponent<StationBody>();
+        Assert.DoesNotContain("<color=yellow><b>", body.GetHoverText());
+        ModConfig.Window.Value = true;
+        Assert.Contains("<color=yellow><b>", body.GetHoverText());
+    }
+}
