@@ -21,8 +21,10 @@ Console.WriteLine(world.Smelter.GetComponent<Hoverable>()?.GetHoverText());
 foreach (var item in inv.GetAllItems().ToList())
     world.Gui.OnSelectedItem(world.Gui.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Move);
 Console.WriteLine($"queued {world.Smelter.GetQueueSize()} ore, fuel {world.Smelter.GetFuel()}");
+var bars = world.PlaceChest(world.Smelter, StationChests.Side.Bars);
+Console.WriteLine($"bar chest placed: {bars != null}");
 for (int i = 0; i < seconds * 10; i++) world.Frame();
-var bars = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name == "Copper").Sum(d => d.m_itemData.m_stack);
-Console.WriteLine($"after {seconds} s: queued {world.Smelter.GetQueueSize()}, fuel {world.Smelter.GetFuel()}, bars on the ground {bars}");
+var dropped = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name == "Copper").Sum(d => d.m_itemData.m_stack);
+Console.WriteLine($"after {seconds} s: queued {world.Smelter.GetQueueSize()}, fuel {world.Smelter.GetFuel()}, bars in the chest {bars?.GetInventory().CountItems("$item_copper")}, on the ground {dropped}");
 world.Unload();
 Console.WriteLine("unloaded");

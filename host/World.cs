@@ -14,6 +14,14 @@ public sealed class World
     public Smelter Smelter;
     public InventoryGui Gui;
     public static Transform Prefabs;
+    public GameObject ChestPrefab;
+
+    // A chest stood where the plug-in says it belongs against the station's side.
+    internal Container PlaceChest(Component station, StationChests.Side side)
+    {
+        if (!StationChests.TrySlot(station, side, ChestPrefab, out var at, out var turned)) return null;
+        return Object.Instantiate(ChestPrefab, at, turned).GetComponent<Container>();
+    }
 
     public World(string configDir)
     {
@@ -39,6 +47,11 @@ public sealed class World
                      ("Coal", "$item_coal", 50), ("Wood", "$item_wood", 50), ("Barley", "$item_barley", 50), ("BarleyWine", "$item_barleywine", 10) })
             Item(name, shared, stack);
         var smelterPrefab = SmelterPrefab();
+        ChestPrefab = new GameObject("piece_chest_wood", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Container));
+        ChestPrefab.layer = LayerMask.NameToLayer("piece");
+        ChestPrefab.GetComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+        ChestPrefab.transform.SetParent(Prefabs);
+        ZNetScene.instance.m_prefabs.Add(ChestPrefab);
         ZNetView.m_forceDisableInit = false;
 
         Player = new GameObject("Player").AddComponent<Player>();

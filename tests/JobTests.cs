@@ -120,6 +120,20 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void ChestsBesideTheStationFeedItAndTakeItsBars()
+    {
+        var w = Start(window: false);
+        var ore = w.PlaceChest(w.Smelter, StationChests.Side.Ore);
+        var fuel = w.PlaceChest(w.Smelter, StationChests.Side.Fuel);
+        var bars = w.PlaceChest(w.Smelter, StationChests.Side.Bars);
+        ore.GetInventory().AddItem(w.Prefab("CopperOre"), 2);
+        fuel.GetInventory().AddItem(w.Prefab("Coal"), 3);
+        for (int i = 0; i < 250; i++) w.Frame();
+        Assert.Equal(0, ore.GetInventory().CountItems("$item_copperore"));
+        Assert.Equal(2, bars.GetInventory().CountItems("$item_copper"));
+    }
+
+    [Fact]
     public void TextsFollowTheSelectedLanguageWithEnglishFallback()
     {
         Start();
