@@ -104,6 +104,18 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void PutOreUnansweredByAnotherOwnerIsRefunded()
+    {
+        var w = Start();
+        w.Smelter.m_nview.GetZDO().m_owner = 99;
+        Assert.True(Feeder.PutOre(w.Smelter, w.Player, w.Player.GetInventory(), Give(w, "CopperOre", 1), 0));
+        Assert.Equal(0, w.Player.GetInventory().CountItems("$item_copperore"));
+        for (int i = 0; i < 200; i++) w.Frame();
+        Assert.Equal(0, w.Smelter.GetQueueSize());
+        Assert.Equal(1, w.Player.GetInventory().CountItems("$item_copperore"));
+    }
+
+    [Fact]
     public void SmeltingKeepsBarsInsideWhenKeepIsOn()
     {
         var w = Start();
