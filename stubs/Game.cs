@@ -65,7 +65,6 @@ public class ZDO
     public uint DataRevision { get; private set; }
     public int GetPrefab() => _prefab;
     public Vector3 GetPosition() => _position;
-    public void SetPosition(Vector3 p) => _position = p;
 
     public void Set(int key, int value) => Put(_longs, key, value);
     public void Set(int key, long value) => Put(_longs, key, value);
@@ -630,13 +629,6 @@ public class InventoryGui : MonoBehaviour
     {
         m_currentContainer = container;
         m_animator.SetBool("visible", true);
-    }
-
-    public void Hide()
-    {
-        m_currentContainer = null;
-        SetupDragItem(null, null, 1);
-        m_animator.SetBool("visible", false);
     }
 
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)

@@ -266,7 +266,7 @@ public class CookingStation : MonoBehaviour
     }
 }
 
-public class Fermenter : MonoBehaviour, Hoverable, Interactable
+public class Fermenter : MonoBehaviour, Hoverable
 {
     public enum Status { Empty, Fermenting, Exposed, ReadyToTap }
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public int m_producedItems = 6; }
@@ -311,14 +311,4 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => Localization.instance.Localize(m_name + " ( " + GetStatus() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
     public string GetHoverName() => m_name;
-    public bool Interact(Humanoid user, bool hold, bool alt) => false;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (item?.m_dropPrefab == null) return false;
-        int hash = item.m_dropPrefab.name.GetStableHashCode();
-        if (!IsItemAllowed(hash) || GetStatus() != Status.Empty) return false;
-        user.GetInventory().RemoveItem(item, 1);
-        m_nview.InvokeRPC("RPC_AddItem", hash, item.m_cheated);
-        return true;
-    }
 }
