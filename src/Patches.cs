@@ -98,7 +98,10 @@ namespace JALVATOR.SmelterChests
         {
             var nview = __instance.m_nview;
             if (nview != null && nview.IsOwner() && SmelterState.IsChestOnlyPrefab(nview.GetZDO().GetPrefab()))
+            {
+                StationChests.Remember(__instance);
                 StationChests.TickCooking(__instance, nview.GetZDO());
+            }
         }
     }
 
@@ -107,7 +110,9 @@ namespace JALVATOR.SmelterChests
     {
         private static void Postfix(Fermenter __instance)
         {
-            if (__instance.m_nview != null && __instance.m_nview.IsOwner()) FermenterChests.Tick(__instance);
+            if (__instance.m_nview == null || !__instance.m_nview.IsOwner()) return;
+            StationChests.Remember(__instance);
+            FermenterChests.Tick(__instance);
         }
     }
 
