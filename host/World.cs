@@ -12,6 +12,7 @@ public sealed class World
     public GameObject PluginObject;
     public Player Player;
     public Smelter Smelter;
+    public Fermenter Fermenter;
     public InventoryGui Gui;
     public static Transform Prefabs;
     public GameObject ChestPrefab;
@@ -47,6 +48,7 @@ public sealed class World
                      ("Coal", "$item_coal", 50), ("Wood", "$item_wood", 50), ("Barley", "$item_barley", 50), ("BarleyWine", "$item_barleywine", 10) })
             Item(name, shared, stack);
         var smelterPrefab = SmelterPrefab();
+        var fermenterPrefab = FermenterPrefab();
         ChestPrefab = new GameObject("piece_chest_wood", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Container));
         ChestPrefab.layer = LayerMask.NameToLayer("piece");
         ChestPrefab.GetComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
@@ -57,6 +59,7 @@ public sealed class World
         Player = new GameObject("Player").AddComponent<Player>();
         Gui = BuildGui();
         Smelter = Object.Instantiate(smelterPrefab, Vector3.zero, Quaternion.identity).GetComponent<Smelter>();
+        Fermenter = Object.Instantiate(fermenterPrefab, new Vector3(6f, 0f, 0f), Quaternion.identity).GetComponent<Fermenter>();
     }
 
     public GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name) ?? ObjectDB.instance.GetItemPrefab(name);
@@ -90,6 +93,27 @@ public sealed class World
         {
             m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(),
             m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>(),
+        });
+        go.transform.SetParent(Prefabs);
+        ZNetScene.instance.m_prefabs.Add(go);
+        return go;
+    }
+
+    // A barrel 1.5 high whose front face stands 0.7 out; barley turns to wine in five seconds.
+    private static GameObject FermenterPrefab()
+    {
+        var go = new GameObject("fermenter", typeof(ZNetView), typeof(BoxCollider), typeof(Piece));
+        go.layer = LayerMask.NameToLayer("piece");
+        var box = go.GetComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.75f, 0f);
+        box.size = new Vector3(1.4f, 1.5f, 1.4f);
+        var fermenter = go.AddComponent<Fermenter>();
+        fermenter.m_name = "$piece_fermenter";
+        fermenter.m_fermentationDuration = 5f;
+        fermenter.m_conversion.Add(new Fermenter.ItemConversion
+        {
+            m_from = ObjectDB.instance.GetItemPrefab("Barley").GetComponent<ItemDrop>(),
+            m_to = ObjectDB.instance.GetItemPrefab("BarleyWine").GetComponent<ItemDrop>(),
         });
         go.transform.SetParent(Prefabs);
         ZNetScene.instance.m_prefabs.Add(go);

@@ -146,6 +146,22 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void FermenterTakesFromTheLidChestAndTapsIntoTheFrontChest()
+    {
+        var w = Start();
+        var at = w.Fermenter.transform.position;
+        var top = UnityEngine.Object.Instantiate(w.ChestPrefab, at + new Vector3(0f, 1.5f, 0f), Quaternion.identity).GetComponent<Container>();
+        var front = UnityEngine.Object.Instantiate(w.ChestPrefab, at + new Vector3(0f, 0f, 1.24f), Quaternion.identity).GetComponent<Container>();
+        top.GetInventory().AddItem(w.Prefab("Barley"), 2);
+        w.Frame();
+        Assert.Equal(1, top.GetInventory().CountItems("$item_barley"));
+        Assert.DoesNotContain("✖", w.Fermenter.GetHoverText());
+        for (int i = 0; i < 60; i++) w.Frame();
+        Assert.Equal(6, front.GetInventory().CountItems("$item_barleywine"));
+        Assert.Equal(0, top.GetInventory().CountItems("$item_barley"));
+    }
+
+    [Fact]
     public void TextsFollowTheSelectedLanguageWithEnglishFallback()
     {
         Start();
