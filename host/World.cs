@@ -12,6 +12,7 @@ public sealed class World
     public GameObject PluginObject;
     public Player Player;
     public Smelter Smelter;
+    public Smelter Kiln;
     public Fermenter Fermenter;
     public InventoryGui Gui;
     public static Transform Prefabs;
@@ -40,14 +41,14 @@ public sealed class World
         PluginObject = new GameObject("BepInEx_Manager");
         PluginObject.AddComponent<Plugin>();
 
-        // Prefabs stay under an inactive holder, so the world's updates skip them and copies come out active.
-        Prefabs = new GameObject("Prefabs").transform;
-        Prefabs.gameObject.SetActive(false);
+        // Prefabs stay under a holder out of the scene, so the world's updates and physics skip them.
+        Prefabs = new GameObject("Prefabs") { outOfScene = true }.transform;
         ZNetView.m_forceDisableInit = true;
         foreach (var (name, shared, stack) in new[] { ("CopperOre", "$item_copperore", 50), ("Copper", "$item_copper", 50),
                      ("Coal", "$item_coal", 50), ("Wood", "$item_wood", 50), ("Barley", "$item_barley", 50), ("BarleyWine", "$item_barleywine", 10) })
             Item(name, shared, stack);
-        var smelterPrefab = SmelterPrefab();
+        var smelterPrefab = SmelterPrefab("smelter", "CopperOre", "Copper", "Coal");
+        var kilnPrefab = SmelterPrefab("charcoal_kiln", "Wood", "Coal", null);
         var fermenterPrefab = FermenterPrefab();
         ChestPrefab = new GameObject("piece_chest_wood", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Container));
         ChestPrefab.layer = LayerMask.NameToLayer("piece");
@@ -59,6 +60,7 @@ public sealed class World
         Player = new GameObject("Player").AddComponent<Player>();
         Gui = BuildGui();
         Smelter = Object.Instantiate(smelterPrefab, Vector3.zero, Quaternion.identity).GetComponent<Smelter>();
+        Kiln = Object.Instantiate(kilnPrefab, new Vector3(-6f, 0f, 0f), Quaternion.identity).GetComponent<Smelter>();
         Fermenter = Object.Instantiate(fermenterPrefab, new Vector3(6f, 0f, 0f), Quaternion.identity).GetComponent<Fermenter>();
     }
 
@@ -75,24 +77,29 @@ public sealed class World
         return go;
     }
 
-    private static GameObject SmelterPrefab()
+    // A fuel-less station such as the kiln has no fuel switch and no fuel item.
+    private static GameObject SmelterPrefab(string name, string from, string to, string fuel)
     {
-        var go = new GameObject("smelter", typeof(ZNetView), typeof(BoxCollider), typeof(Piece));
+        var go = new GameObject(name, typeof(ZNetView), typeof(BoxCollider), typeof(Piece));
         go.layer = LayerMask.NameToLayer("piece");
         var box = go.GetComponent<BoxCollider>();
         box.center = new Vector3(0f, 1f, 0f);
         box.size = new Vector3(2f, 2f, 2f);
         var smelter = go.AddComponent<Smelter>();
-        smelter.m_name = "$piece_smelter";
+        smelter.m_name = "$piece_" + name;
         smelter.m_addOreSwitch = Child(go, "add_ore", new Vector3(-1f, 1f, 0f)).AddComponent<Switch>();
-        smelter.m_addWoodSwitch = Child(go, "add_wood", new Vector3(1f, 1f, 0f)).AddComponent<Switch>();
         smelter.m_outputPoint = Child(go, "output", new Vector3(0f, 0.5f, 1.2f)).transform;
-        smelter.m_fuelItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+        if (fuel != null)
+        {
+            smelter.m_addWoodSwitch = Child(go, "add_wood", new Vector3(1f, 1f, 0f)).AddComponent<Switch>();
+            smelter.m_fuelItem = ObjectDB.instance.GetItemPrefab(fuel).GetComponent<ItemDrop>();
+        }
+        else smelter.m_maxFuel = 0;
         smelter.m_secPerProduct = 10f;
         smelter.m_conversion.Add(new Smelter.ItemConversion
         {
-            m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(),
-            m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>(),
+            m_from = ObjectDB.instance.GetItemPrefab(from).GetComponent<ItemDrop>(),
+            m_to = ObjectDB.instance.GetItemPrefab(to).GetComponent<ItemDrop>(),
         });
         go.transform.SetParent(Prefabs);
         ZNetScene.instance.m_prefabs.Add(go);

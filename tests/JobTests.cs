@@ -146,6 +146,18 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void ChestOnlyKilnIsFedAndEmptiedByItsChests()
+    {
+        var w = Start();
+        var wood = w.PlaceChest(w.Kiln, StationChests.Side.Ore);
+        var coal = w.PlaceChest(w.Kiln, StationChests.Side.Bars);
+        wood.GetInventory().AddItem(w.Prefab("Wood"), 2);
+        for (int i = 0; i < 250; i++) w.Frame();
+        Assert.Equal(0, wood.GetInventory().CountItems("$item_wood"));
+        Assert.Equal(2, coal.GetInventory().CountItems("$item_coal"));
+    }
+
+    [Fact]
     public void ChestGhostSnapsToTheFreeSlotWithMarkersAndPlaces()
     {
         var w = Start();

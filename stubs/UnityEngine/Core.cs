@@ -51,7 +51,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
-            GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
+            GameObject.Live.Where(g => g.activeInHierarchy && g.InScene).SelectMany(g => g.Components).OfType<T>().ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)(Object)Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)(Object)Clone(original, parent);
@@ -111,6 +111,9 @@ namespace UnityEngine
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
+        // Stand-in only: a prefab holder stays out of the scene, as the engine's assets do, so queries and physics skip it.
+        public bool outOfScene;
+        internal bool InScene => !outOfScene && (transform.parent == null || transform.parent.gameObject.InScene);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
