@@ -25,6 +25,13 @@ public sealed class World
         return Object.Instantiate(ChestPrefab, at, turned).GetComponent<Container>();
     }
 
+    // The player looks at a point: the build aim, with the camera straight above it.
+    public void Aim(Vector3 at)
+    {
+        Player.m_aim = at;
+        GameCamera.instance.transform.SetPositionAndRotation(at + Vector3.up * 10f, Quaternion.LookRotation(Vector3.down, Vector3.forward));
+    }
+
     public World(string configDir)
     {
         Paths.ConfigPath = configDir;

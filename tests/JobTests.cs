@@ -164,7 +164,7 @@ public sealed class JobTests : IDisposable
         w.Frame();
         Assert.True(StationChests.TrySlot(w.Smelter, StationChests.Side.Ore, w.ChestPrefab, out var slot, out _));
         w.Player.m_buildPiece = w.ChestPrefab.GetComponent<Piece>();
-        w.Player.m_aim = slot + new Vector3(-0.2f, 0f, 0.2f);
+        w.Aim(slot + new Vector3(-0.2f, 0f, 0.2f));
         w.Frame();
         Assert.Equal(slot, w.Player.m_placementGhost.transform.position);
         Assert.Contains(GameObject.Live, g => g.name == "JALVATOR_SmelterChests_Slot" && g.activeSelf);
