@@ -41,7 +41,6 @@ Container Build(Vector3 aim)
     Console.WriteLine($"chest ghost aimed at {aim} snapped to {ghost.position}");
     var placed = world.Player.PlacePiece(world.Player.m_buildPiece, ghost.position, ghost.rotation);
     world.Player.m_buildPiece = null;
-    world.Frame();
     return placed?.GetComponent<Container>();
 }
 var at = world.Fermenter.transform.position;

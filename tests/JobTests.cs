@@ -161,7 +161,6 @@ public sealed class JobTests : IDisposable
     public void ChestGhostSnapsToTheFreeSlotWithMarkersAndPlaces()
     {
         var w = Start();
-        w.Frame();
         Assert.True(StationChests.TrySlot(w.Smelter, StationChests.Side.Ore, w.ChestPrefab, out var slot, out _));
         w.Player.m_buildPiece = w.ChestPrefab.GetComponent<Piece>();
         w.Aim(slot + new Vector3(-0.2f, 0f, 0.2f));
