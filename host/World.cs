@@ -14,6 +14,7 @@ public sealed class World
     public Smelter Smelter;
     public Smelter Kiln;
     public Fermenter Fermenter;
+    public CookingStation Oven;
     public InventoryGui Gui;
     public static Transform Prefabs;
     public GameObject ChestPrefab;
@@ -52,11 +53,13 @@ public sealed class World
         Prefabs = new GameObject("Prefabs") { outOfScene = true }.transform;
         ZNetView.m_forceDisableInit = true;
         foreach (var (name, shared, stack) in new[] { ("CopperOre", "$item_copperore", 50), ("Copper", "$item_copper", 50),
-                     ("Coal", "$item_coal", 50), ("Wood", "$item_wood", 50), ("Barley", "$item_barley", 50), ("BarleyWine", "$item_barleywine", 10) })
+                     ("Coal", "$item_coal", 50), ("Wood", "$item_wood", 50), ("Barley", "$item_barley", 50), ("BarleyWine", "$item_barleywine", 10),
+                     ("BreadDough", "$item_breaddough", 20), ("Bread", "$item_bread", 20) })
             Item(name, shared, stack);
         var smelterPrefab = SmelterPrefab("smelter", "CopperOre", "Copper", "Coal");
         var kilnPrefab = SmelterPrefab("charcoal_kiln", "Wood", "Coal", null);
         var fermenterPrefab = FermenterPrefab();
+        var ovenPrefab = OvenPrefab();
         ChestPrefab = new GameObject("piece_chest_wood", typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Container));
         ChestPrefab.layer = LayerMask.NameToLayer("piece");
         ChestPrefab.GetComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
@@ -69,6 +72,7 @@ public sealed class World
         Smelter = Object.Instantiate(smelterPrefab, Vector3.zero, Quaternion.identity).GetComponent<Smelter>();
         Kiln = Object.Instantiate(kilnPrefab, new Vector3(-6f, 0f, 0f), Quaternion.identity).GetComponent<Smelter>();
         Fermenter = Object.Instantiate(fermenterPrefab, new Vector3(6f, 0f, 0f), Quaternion.identity).GetComponent<Fermenter>();
+        Oven = Object.Instantiate(ovenPrefab, new Vector3(0f, 0f, 6f), Quaternion.identity).GetComponent<CookingStation>();
     }
 
     public GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name) ?? ObjectDB.instance.GetItemPrefab(name);
@@ -84,14 +88,23 @@ public sealed class World
         return go;
     }
 
-    // A fuel-less station such as the kiln has no fuel switch and no fuel item.
-    private static GameObject SmelterPrefab(string name, string from, string to, string fuel)
+    // A station prefab: a solid box of the given height and width, registered in the scene's prefabs.
+    private static GameObject Body(string name, float height, float width)
     {
         var go = new GameObject(name, typeof(ZNetView), typeof(BoxCollider), typeof(Piece));
         go.layer = LayerMask.NameToLayer("piece");
         var box = go.GetComponent<BoxCollider>();
-        box.center = new Vector3(0f, 1f, 0f);
-        box.size = new Vector3(2f, 2f, 2f);
+        box.center = new Vector3(0f, height / 2f, 0f);
+        box.size = new Vector3(width, height, width);
+        go.transform.SetParent(Prefabs);
+        ZNetScene.instance.m_prefabs.Add(go);
+        return go;
+    }
+
+    // A fuel-less station such as the kiln has no fuel switch and no fuel item.
+    private static GameObject SmelterPrefab(string name, string from, string to, string fuel)
+    {
+        var go = Body(name, 2f, 2f);
         var smelter = go.AddComponent<Smelter>();
         smelter.m_name = "$piece_" + name;
         smelter.m_addOreSwitch = Child(go, "add_ore", new Vector3(-1f, 1f, 0f)).AddComponent<Switch>();
@@ -108,19 +121,13 @@ public sealed class World
             m_from = ObjectDB.instance.GetItemPrefab(from).GetComponent<ItemDrop>(),
             m_to = ObjectDB.instance.GetItemPrefab(to).GetComponent<ItemDrop>(),
         });
-        go.transform.SetParent(Prefabs);
-        ZNetScene.instance.m_prefabs.Add(go);
         return go;
     }
 
     // A barrel 1.5 high whose front face stands 0.7 out; barley turns to wine in five seconds.
     private static GameObject FermenterPrefab()
     {
-        var go = new GameObject("fermenter", typeof(ZNetView), typeof(BoxCollider), typeof(Piece));
-        go.layer = LayerMask.NameToLayer("piece");
-        var box = go.GetComponent<BoxCollider>();
-        box.center = new Vector3(0f, 0.75f, 0f);
-        box.size = new Vector3(1.4f, 1.5f, 1.4f);
+        var go = Body("fermenter", 1.5f, 1.4f);
         var fermenter = go.AddComponent<Fermenter>();
         fermenter.m_name = "$piece_fermenter";
         fermenter.m_fermentationDuration = 5f;
@@ -129,8 +136,28 @@ public sealed class World
             m_from = ObjectDB.instance.GetItemPrefab("Barley").GetComponent<ItemDrop>(),
             m_to = ObjectDB.instance.GetItemPrefab("BarleyWine").GetComponent<ItemDrop>(),
         });
-        go.transform.SetParent(Prefabs);
-        ZNetScene.instance.m_prefabs.Add(go);
+        return go;
+    }
+
+    // An oven with two slots that bakes dough to bread in five seconds on wood: dough goes in on
+    // the left, wood on the right, bread comes out in front.
+    private static GameObject OvenPrefab()
+    {
+        var go = Body("piece_oven", 2f, 2f);
+        var oven = go.AddComponent<CookingStation>();
+        oven.m_name = "$piece_oven";
+        oven.m_addFoodSwitch = Child(go, "add_food", new Vector3(-1f, 1f, 0f)).AddComponent<Switch>();
+        oven.m_addFuelSwitch = Child(go, "add_fuel", new Vector3(1f, 1f, 0f)).AddComponent<Switch>();
+        oven.m_spawnPoint = Child(go, "spawn", new Vector3(0f, 0.5f, 1.2f)).transform;
+        oven.m_slots = new[] { Child(go, "slot0", new Vector3(-0.3f, 1f, 0f)).transform, Child(go, "slot1", new Vector3(0.3f, 1f, 0f)).transform };
+        oven.m_useFuel = true;
+        oven.m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+        oven.m_conversion.Add(new CookingStation.ItemConversion
+        {
+            m_from = ObjectDB.instance.GetItemPrefab("BreadDough").GetComponent<ItemDrop>(),
+            m_to = ObjectDB.instance.GetItemPrefab("Bread").GetComponent<ItemDrop>(),
+            m_cookTime = 5f,
+        });
         return go;
     }
 

@@ -2,6 +2,8 @@
  * The Harmony patches that join the plug-in's hooks to the game's stations, build mode and
  * inventory window.
  */
+using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using JALVATOR.SmelterChests.UI;
 using UnityEngine;
@@ -26,6 +28,13 @@ namespace JALVATOR.SmelterChests
     {
         private static bool Prefix(Smelter __instance) =>
             SmelterState.Zdo(__instance) == null || !SmelterState.IsHandled(__instance) || !SmelterState.HoldTick(__instance);
+    }
+
+    // A held station does not show as working.
+    [HarmonyPatch(typeof(Smelter), nameof(Smelter.IsActive))]
+    internal static class SmelterActivePatch
+    {
+        private static void Postfix(Smelter __instance, ref bool __result) => __result = __result && !SmelterState.IsHeld(__instance);
     }
 
     [HarmonyPatch(typeof(Smelter), nameof(Smelter.RPC_AddOre))]
@@ -120,6 +129,25 @@ namespace JALVATOR.SmelterChests
     internal static class FermenterHoverPatch
     {
         private static void Postfix(Fermenter __instance, ref string __result) => __result = FermenterChests.Hover(__instance, __result);
+    }
+
+    // A station that takes chests lists them on the line after the first of its hover text.
+    [HarmonyPatch]
+    internal static class StationHoverPatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(Smelter), nameof(Smelter.OnHoverAddOre));
+            yield return AccessTools.Method(typeof(CookingStation), nameof(CookingStation.GetHoverText));
+        }
+
+        private static void Postfix(Component __instance, ref string __result)
+        {
+            if (string.IsNullOrEmpty(__result) || !StationChests.TakesChests(__instance)) return;
+            var newline = __result.IndexOf('\n');
+            var line = "\n" + StationChests.Describe(__instance);
+            __result = newline >= 0 ? __result.Insert(newline, line) : __result + line;
+        }
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.UpdatePlacementGhost))]

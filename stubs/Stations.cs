@@ -109,7 +109,8 @@ public class Smelter : MonoBehaviour
     // Roof and smoke come from the world's geometry, which the stand-in has not: both stay as set.
     public void UpdateRoof() { }
     public void UpdateSmoke() { }
-    public void UpdateState() => m_active = GetQueueSize() > 0 && (m_maxFuel == 0 || GetFuel() > 0f);
+    public bool IsActive() => GetQueueSize() > 0 && (m_maxFuel == 0 || GetFuel() > 0f);
+    public void UpdateState() => m_active = IsActive();
 
     public void UpdateSmelter()
     {
@@ -204,6 +205,7 @@ public class CookingStation : MonoBehaviour
     private ItemConversion GetItemConversion(string name) => m_conversion.FirstOrDefault(c => c.m_from.gameObject.name == name);
     public bool IsItemAllowed(string name) => GetItemConversion(name) != null;
     public bool IsItemDone(string name) => m_conversion.Any(c => c.m_to.gameObject.name == name);
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
     public void RPC_AddFuel(long sender)
     {

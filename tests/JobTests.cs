@@ -28,6 +28,7 @@ public sealed class JobTests : IDisposable
         SmelterState.ResetStations();
         StationChests.ResetChests();
         Localization.instance = new Localization();
+        ZInput.Held.Clear();
         if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
     }
 
@@ -77,6 +78,20 @@ public sealed class JobTests : IDisposable
         w.Player.transform.position = new Vector3(20f, 0f, 0f);
         w.Frame();
         Assert.False(PanelShown());
+    }
+
+    [Fact]
+    public void AutostartOffHoldsQueuedOreUntilStart()
+    {
+        var w = Start();
+        SmelterState.RequestAutoStart(w.Smelter, false);
+        w.Smelter.SetFuel(5f);
+        Feeder.AddOre(w.Smelter, w.Player, w.Player.GetInventory(), Give(w, "CopperOre", 1), 1);
+        w.Frame();
+        Assert.False(w.Smelter.m_active);
+        SmelterState.RequestStart(w.Smelter);
+        w.Frame();
+        Assert.True(w.Smelter.m_active);
     }
 
     [Fact]
@@ -158,6 +173,22 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void ListedOvenIsFedDoughAndWoodAndItsBreadTaken()
+    {
+        var w = Start();
+        ModConfig.ChestStations.Value += ",piece_oven";
+        var dough = w.PlaceChest(w.Oven, StationChests.Side.Ore);
+        var wood = w.PlaceChest(w.Oven, StationChests.Side.Fuel);
+        var bread = w.PlaceChest(w.Oven, StationChests.Side.Bars);
+        dough.GetInventory().AddItem(w.Prefab("BreadDough"), 3);
+        wood.GetInventory().AddItem(w.Prefab("Wood"), 1);
+        for (int i = 0; i < 120; i++) w.Frame();
+        Assert.Equal(0, wood.GetInventory().CountItems("$item_wood"));
+        Assert.Equal(0, dough.GetInventory().CountItems("$item_breaddough"));
+        Assert.Equal(3, bread.GetInventory().CountItems("$item_bread"));
+    }
+
+    [Fact]
     public void ChestGhostSnapsToTheFreeSlotWithMarkersAndPlaces()
     {
         var w = Start();
@@ -168,6 +199,22 @@ public sealed class JobTests : IDisposable
         Assert.Equal(slot, w.Player.m_placementGhost.transform.position);
         Assert.Contains(GameObject.Live, g => g.name == "JALVATOR_SmelterChests_Slot" && g.activeSelf);
         Assert.NotNull(w.Player.PlacePiece(w.Player.m_buildPiece, slot, w.Player.m_placementGhost.transform.rotation));
+    }
+
+    [Fact]
+    public void StationPlacedWithAltHeldStandsMirroredWithItsSlots()
+    {
+        var w = Start();
+        ZInput.Held.Add("AltPlace");
+        w.Player.m_buildPiece = w.Prefab("smelter").GetComponent<Piece>();
+        w.Aim(new Vector3(0f, 0f, -6f));
+        w.Frame();
+        Assert.True(w.Player.m_placementGhost.transform.localScale.x < 0f);
+        var placed = w.Player.PlacePiece(w.Player.m_buildPiece, new Vector3(0f, 0f, -6f), Quaternion.identity).GetComponent<Smelter>();
+        Assert.True(placed.transform.localScale.x < 0f);
+        StationChests.TrySlot(w.Smelter, StationChests.Side.Ore, w.ChestPrefab, out var plain, out _);
+        StationChests.TrySlot(placed, StationChests.Side.Ore, w.ChestPrefab, out var flipped, out _);
+        Assert.Equal(-plain.x, (flipped - placed.transform.position).x, 3);
     }
 
     [Fact]
@@ -195,6 +242,17 @@ public sealed class JobTests : IDisposable
         Assert.NotEqual(english, Translations.Text("$jalvator_sw_fuel"));
         Localization.instance.m_language = "Klingon";
         Assert.Equal(english, Translations.Text("$jalvator_sw_fuel"));
+    }
+
+    [Fact]
+    public void SmelterHoverMarksTheAttachedChestAndTheMissingOnes()
+    {
+        var w = Start();
+        w.PlaceChest(w.Smelter, StationChests.Side.Ore);
+        var hover = w.Smelter.GetComponent<StationBody>().GetHoverText();
+        Assert.Contains(StationChests.Yes + Translations.Text("$jalvator_sw_roleore"), hover);
+        Assert.Contains(StationChests.No + Translations.Text("$jalvator_sw_rolefuel"), hover);
+        Assert.Contains(StationChests.No + Translations.Text("$jalvator_sw_rolebars"), hover);
     }
 
     [Fact]
