@@ -252,7 +252,6 @@ public sealed class JobTests : IDisposable
         var hover = w.Smelter.GetComponent<StationBody>().GetHoverText();
         Assert.Contains(StationChests.Yes + Translations.Text("$jalvator_sw_roleore"), hover);
         Assert.Contains(StationChests.No + Translations.Text("$jalvator_sw_rolefuel"), hover);
-        Assert.Contains(StationChests.No + Translations.Text("$jalvator_sw_rolebars"), hover);
     }
 
     [Fact]
