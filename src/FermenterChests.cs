@@ -412,6 +412,8 @@ namespace JALVATOR.SmelterChests
             bool moved = false;
 
             int count = StationChests.OverlapPieces(point, 3.1f, out Collider[] hits);
+            // A copy, since ServesFermenter below searches again with the shared buffer.
+            hits = (Collider[])hits.Clone();
             for (int i = 0; i < count; i++)
             {
                 Container chest = hits[i] != null ? hits[i].GetComponentInParent<Container>() : null;

@@ -365,10 +365,27 @@ namespace JALVATOR.SmelterChests
         // carries the front slot's smelt across the change.
         private static void Commit(Smelter smelter, ZDO zdo, string[] cells, int frontCellBefore, string frontBefore)
         {
+            // Queue entries past the stored grid's ore cells had no cell (the grid was full); they
+            // are kept behind the grid's ores.
+            int had = 0;
+            string[] stored = zdo.GetString(CellsKey, "").Split(',');
+            for (int i = 0; i < _n && i < stored.Length; i++)
+            {
+                if (IsOre(stored[i]))
+                {
+                    had++;
+                }
+            }
+            var rest = new List<string>();
+            for (int j = had; j < smelter.GetQueueSize(); j++)
+            {
+                rest.Add(SmelterState.QueuedAt(zdo, j));
+            }
             Write(zdo, cells);
             int head = Head(zdo);
             // Rebuilds the engine's queue from the grid: item0, item1 and on get the ore prefabs
-            // in ring order from the head, and s_queued becomes their number.
+            // in ring order from the head, then the entries without a cell, and s_queued becomes
+            // their number.
             int n = 0;
             for (int k = 0; k < _n; k++)
             {
@@ -378,6 +395,12 @@ namespace JALVATOR.SmelterChests
                     zdo.Set("item" + n, PrefabOf(cells[i]));
                     n++;
                 }
+            }
+            // An ore AfterQueue just gave a cell was the queue's last entry, so it is not kept twice.
+            int keep = rest.Count - Mathf.Max(0, n - had);
+            for (int j = 0; j < keep; j++)
+            {
+                zdo.Set("item" + n++, rest[j]);
             }
             zdo.Set(ZDOVars.s_queued, n);
             // With no ore left, the head goes back to 0 so ring order for the next ore starts at

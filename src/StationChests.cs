@@ -1049,6 +1049,8 @@ internal static class StationChests
     var located = false;
     // The search radius covers the snap range, the footprint and a metre of margin.
     var count = OverlapPieces(position, StationSnapRange + Mathf.Max(shape.Half.x, shape.Half.z) + 1f, out var hits);
+    // A copy, since FeedsOreOrTakesBars below may search again with the shared buffer.
+    hits = (Collider[])hits.Clone();
     for (var i = 0; i < count; i++)
     {
       var container = hits[i] != null ? hits[i].GetComponentInParent<Container>() : null;

@@ -109,6 +109,20 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void TakingABarKeepsTheQueuedOreThatHadNoCell()
+    {
+        var w = Start();
+        var zdo = w.Smelter.m_nview.GetZDO();
+        StationCells.KeepBar(zdo, "Copper", 8);
+        ModConfig.Stations.Value = "blastfurnace";
+        for (int i = 0; i < 4; i++) w.Smelter.RPC_AddOre(0, "CopperOre", false);
+        ModConfig.Stations.Value = "smelter,blastfurnace";
+        w.Frame();
+        SmelterState.RequestTake(w.Smelter, -1, "b:Copper", 1);
+        Assert.Equal(4, w.Smelter.GetQueueSize());
+    }
+
+    [Fact]
     public void FeederSendsAddsToTheOwnerAndTheyLand()
     {
         var w = Start();
@@ -199,6 +213,29 @@ public sealed class JobTests : IDisposable
         Assert.Equal(slot, w.Player.m_placementGhost.transform.position);
         Assert.Contains(GameObject.Live, g => g.name == "JALVATOR_SmelterChests_Slot" && g.activeSelf);
         Assert.NotNull(w.Player.PlacePiece(w.Player.m_buildPiece, slot, w.Player.m_placementGhost.transform.rotation));
+    }
+
+    [Fact]
+    public void StationGhostsSnapToTheNearChestPastAFartherOne()
+    {
+        var w = Start();
+        w.PlaceChest(w.Smelter, StationChests.Side.Ore);
+        var at = w.Fermenter.transform.position;
+        UnityEngine.Object.Instantiate(w.ChestPrefab, at + new Vector3(0f, 1.5f, 0f), Quaternion.identity);
+        UnityEngine.Object.Instantiate(w.ChestPrefab, at + new Vector3(0f, 0f, 1.24f), Quaternion.identity);
+        w.Frame();
+        // The smelter is worked by another player, so its chest search goes stale here.
+        w.Smelter.m_nview.GetZDO().m_owner = 99;
+        UnityEngine.Object.Instantiate(w.ChestPrefab, new Vector3(-1f, 0f, -10f), Quaternion.identity);
+        UnityEngine.Object.Instantiate(w.ChestPrefab, new Vector3(2f, 0f, -10f), Quaternion.identity);
+        w.Player.m_buildPiece = w.Prefab("charcoal_kiln").GetComponent<Piece>();
+        w.Aim(new Vector3(2f, 0f, -8.3f));
+        w.Frame(2f);
+        Assert.Equal(-8.46f, w.Player.m_placementGhost.transform.position.z, 2);
+        w.Player.m_buildPiece = w.Prefab("fermenter").GetComponent<Piece>();
+        w.Aim(new Vector3(2f, 0f, -9.5f));
+        w.Frame();
+        Assert.Equal(new Vector3(2f, 1f, -10f), w.Player.m_placementGhost.transform.position);
     }
 
     [Fact]
