@@ -1,7 +1,8 @@
 using HarmonyLib;
 using UnityEngine;
 
-namespace JALVATOR.SmelterChests;
+// An earlier copy of StationBody.cs; its own namespace lets both files build side by side.
+namespace JALVATOR.SmelterChests.Earlier;
 
 /// <summary>
 /// One per Smelter: forwards hover, Interact and UseItem on the station body

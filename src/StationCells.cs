@@ -3,8 +3,9 @@
  * or a bar stack, and keeps the ore cells in the same order as the engine's smelting queue. The
  * menu operations follow one pattern: Reconcile the grid with the queue, Read into the shared
  * scratch array, note the front ore, edit cells, then Commit. Commit writes the grid, rebuilds the
- * engine's queue entries from the ore cells in ring order, and hands the old front's timer to
- * StationStore when the front changed. The static cell count `_n` is set by each Read or Head call
+ * engine's queue entries from the ore cells in ring order, keeping behind them the entries that had
+ * no cell, and hands the old front's timer to StationStore when the front changed.
+ * The static cell count `_n` is set by each Read or Head call
  * from the ZDO's prefab, so every operation reads before it uses the ring helpers. When a smelt
  * finishes, BeforeRemoveFront empties the front cell and remembers it, and KeepBar then puts the
  * finished bar there first.

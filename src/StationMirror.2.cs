@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace JALVATOR.SmelterChests
+// An earlier copy of StationMirror.cs; its own namespace lets both files build side by side.
+namespace JALVATOR.SmelterChests.Earlier
 {
     // Holding alt while placing a handled station mirrors it; once built the flag is stored
     // per station so it stays mirrored.
