@@ -218,13 +218,13 @@ namespace JALVATOR.SmelterChests
         {
             StationCells.Read(zdo, into);
             int queued = smelter.GetQueueSize();
-            int ldd = 0;
+            int ores = 0;
             // Counts ore cells across the whole array, not only up to CountFor.
-            foreach (string k in into) if (StationCells.IsOre(k)) ldd++;
+            foreach (string k in into) if (StationCells.IsOre(k)) ores++;
             // Example: four ore cells but a queue of 3. Walking from the head, the first three ore
             // cells get queue entries 0, 1 and 2, and the fourth is cleared. With four ore cells
             // and a queue of 5, all four are rewritten, and entry 4 goes into the next empty cell.
-            if (ldd != queued)
+            if (ores != queued)
             {
                 int pos = StationCells.Head(zdo);
                 int cap = StationCells.CountFor(zdo);

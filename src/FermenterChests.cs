@@ -72,7 +72,7 @@ namespace JALVATOR.SmelterChests
                 // Starts below any real value so the first counted corner sets it; if every solid
                 // corner belongs to the tap, it stays here and the fallback is used.
                 float front = float.MinValue;
-                Transform walls = fermenter.m_tapSwitch != null ? fermenter.m_tapSwitch.transform : null; // The tap; it does not count toward the front face.
+                Transform tap = fermenter.m_tapSwitch != null ? fermenter.m_tapSwitch.transform : null; // The tap; it does not count toward the front face.
                 foreach (Collider collider in fermenter.GetComponentsInChildren<Collider>(true))
                 {
                     if (collider == null || collider.isTrigger || !collider.enabled || collider.gameObject.layer == nonsolid)
@@ -84,7 +84,7 @@ namespace JALVATOR.SmelterChests
                     // from its shared mesh, and any other collider shrunk to one point at the
                     // centre of its world bounds.
                     Bounds local = collider is BoxCollider box ? new Bounds(box.center, box.size) : collider is MeshCollider mesh && mesh.sharedMesh != null ? mesh.sharedMesh.bounds : new Bounds(collider.transform.InverseTransformPoint(collider.bounds.center), Vector3.zero);
-                    bool wall = walls != null && collider.transform.IsChildOf(walls);
+                    bool onTap = tap != null && collider.transform.IsChildOf(tap);
                     // Each corner index picks min or max per axis by its bits: bit 0 picks x, bit
                     // 1 picks y and bit 2 picks z, so corner 5 (binary 101) is max x, min y, max
                     // z.
@@ -96,7 +96,7 @@ namespace JALVATOR.SmelterChests
                         Vector3 inFermenter = root.InverseTransformPoint(collider.transform.TransformPoint(point));
                         // Tap corners still widen the lid bounds, but they do not push the front
                         // face forward.
-                        if (!wall)
+                        if (!onTap)
                         {
                             front = Mathf.Max(front, inFermenter.z);
                         }
@@ -176,26 +176,26 @@ namespace JALVATOR.SmelterChests
 
                 // The chest's position in the fermenter's space; across is its horizontal distance
                 // from the fermenter's axis.
-                Vector3 in_ = root.InverseTransformPoint(t.position);
-                float across = new Vector2(in_.x, in_.z).magnitude;
+                Vector3 inFermenter = root.InverseTransformPoint(t.position);
+                float across = new Vector2(inFermenter.x, inFermenter.z).magnitude;
                 float error;
                 if (top)
                 {
                     // On top of the fermenter, centred.
-                    if (across > 0.25f || Mathf.Abs(in_.y - lid.y) > 0.15f)
+                    if (across > 0.25f || Mathf.Abs(inFermenter.y - lid.y) > 0.15f)
                     {
                         continue;
                     }
 
                     // The sum of the horizontal and vertical offsets from the centred lid point.
-                    error = across + Mathf.Abs(in_.y - lid.y);
+                    error = across + Mathf.Abs(inFermenter.y - lid.y);
                 }
                 else
                 {
                     Vector3 size = StationChests.ChestSize(chest.gameObject, zdo.GetPrefab());
                     // The chest's top relative to the fermenter's base, which is zero for a chest
                     // sitting just under it.
-                    float bottom = in_.y + size.y;
+                    float bottom = inFermenter.y + size.y;
                     // The chest's depth along the fermenter's forward axis: its width when it is
                     // turned a quarter, its depth when it is straight.
                     float back = Mathf.Abs(Vector3.Dot(root.forward, t.right)) * size.x + Mathf.Abs(Vector3.Dot(root.forward, t.forward)) * size.z;
@@ -204,12 +204,12 @@ namespace JALVATOR.SmelterChests
                         // Right underneath, its top at the fermenter's base.
                         error = across + Mathf.Abs(bottom);
                     }
-                    else if (Mathf.Abs(in_.x) <= 0.25f && Mathf.Abs(in_.z - (_front + Gap + back / 2f)) <= 0.25f && Mathf.Abs(t.position.y - StationChests.GroundAt(fermenter, t.position)) <= 0.35f)
+                    else if (Mathf.Abs(inFermenter.x) <= 0.25f && Mathf.Abs(inFermenter.z - (_front + Gap + back / 2f)) <= 0.25f && Mathf.Abs(t.position.y - StationChests.GroundAt(fermenter, t.position)) <= 0.35f)
                     {
                         // Starting at 1 makes a front chest always lose to one underneath, which
                         // scores at most 0.25 + 0.15 = 0.4. A front chest must be centred, sit
                         // just past the front face, and stand within 0.35 of the ground.
-                        error = 1f + Mathf.Abs(in_.x) + Mathf.Abs(in_.z - (_front + Gap + back / 2f));
+                        error = 1f + Mathf.Abs(inFermenter.x) + Mathf.Abs(inFermenter.z - (_front + Gap + back / 2f));
                     }
                     else
                     {
@@ -265,12 +265,12 @@ namespace JALVATOR.SmelterChests
             bool cheated = (zdo.GetBool(ZDOVars.s_cheatedQueued, false) || CheatUtils.IsCheated(zdo)) && !PlayerProfile.s_bypassCheatChecks;
             // A clone keeps the prefab's own item data untouched; the stack is then set to the
             // produced count.
-            ItemDrop.ItemData mead_ = mead.m_to.m_itemData.Clone();
-            mead_.m_dropPrefab = mead.m_to.gameObject;
-            mead_.m_stack = mead.m_producedItems;
-            mead_.m_worldLevel = (byte)Game.m_worldLevel;
-            mead_.m_cheated = cheated;
-            if (!inventory.CanAddItem(mead_, mead_.m_stack) || !inventory.AddItem(mead_))
+            ItemDrop.ItemData product = mead.m_to.m_itemData.Clone();
+            product.m_dropPrefab = mead.m_to.gameObject;
+            product.m_stack = mead.m_producedItems;
+            product.m_worldLevel = (byte)Game.m_worldLevel;
+            product.m_cheated = cheated;
+            if (!inventory.CanAddItem(product, product.m_stack) || !inventory.AddItem(product))
             {
                 return; // Stays in the fermenter until there is room.
             }

@@ -122,12 +122,12 @@ namespace JALVATOR.SmelterChests
             marker.Beam.SetPosition(1, position + Vector3.up * (chosen ? 1.6f : 1.1f));
             marker.Beam.startWidth = chosen ? 0.09f : 0.06f;
             marker.Beam.endWidth = 0.01f;
-            Color hot = color;
-            hot.a = 0f;
+            Color faded = color;
+            faded.a = 0f;
             Color bright = color;
             bright.a = chosen ? 0.9f : 0.6f;
             marker.Beam.startColor = bright;
-            marker.Beam.endColor = hot;
+            marker.Beam.endColor = faded;
             if (!marker.Root.activeSelf)
             {
                 marker.Root.SetActive(true);

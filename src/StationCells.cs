@@ -5,7 +5,7 @@
  * scratch array, note the front ore, edit cells, then Commit. Commit writes the grid, rebuilds the
  * engine's queue entries from the ore cells in ring order, keeping behind them the entries that had
  * no cell, and hands the old front's timer to StationStore when the front changed.
- * The static cell count `_n` is set by each Read or Head call
+ * The static cell count `_cellCount` is set by each Read or Head call
  * from the ZDO's prefab, so every operation reads before it uses the ring helpers. When a smelt
  * finishes, BeforeRemoveFront empties the front cell and remembers it, and KeepBar then puts the
  * finished bar there first.
@@ -30,7 +30,7 @@ namespace JALVATOR.SmelterChests
         /// Cell count of the station read most recently; defaults to 10 and is overwritten by each
         /// Read and Head, so At, FrontCell and NextEmpty work on whichever station was read last.
         /// </summary>
-        private static int _n = 10;
+        private static int _cellCount = 10;
 
         /// <summary>
         /// Prefab hash to cell count, filled lazily by CountFor; once stored, an entry is not
@@ -135,10 +135,10 @@ namespace JALVATOR.SmelterChests
 
         internal static void Read(ZDO zdo, string[] into)
         {
-            // Sets the ring size first, then clears the whole target array, not just the first _n
-            // slots. Stored parts beyond _n are ignored, and a shorter stored list leaves the
+            // Sets the ring size first, then clears the whole target array, not just the first _cellCount
+            // slots. Stored parts beyond _cellCount are ignored, and a shorter stored list leaves the
             // remaining cells empty.
-            _n = CountFor(zdo);
+            _cellCount = CountFor(zdo);
             for (int i = 0; i < into.Length; i++)
             {
                 into[i] = "";
@@ -149,7 +149,7 @@ namespace JALVATOR.SmelterChests
                 return;
             }
             string[] parts = raw.Split(',');
-            for (int i = 0; i < _n && i < parts.Length; i++)
+            for (int i = 0; i < _cellCount && i < parts.Length; i++)
             {
                 into[i] = parts[i];
             }
@@ -157,9 +157,9 @@ namespace JALVATOR.SmelterChests
 
         private static void Write(ZDO zdo, string[] cells)
         {
-            // Joins only the first _n cells, so it relies on a Read or Head of the same station
-            // having set _n.
-            zdo.Set(CellsKey, string.Join(",", cells, 0, _n));
+            // Joins only the first _cellCount cells, so it relies on a Read or Head of the same station
+            // having set _cellCount.
+            zdo.Set(CellsKey, string.Join(",", cells, 0, _cellCount));
         }
 
         internal static int Bars(ZDO zdo)
@@ -167,7 +167,7 @@ namespace JALVATOR.SmelterChests
             // Counts bar cells, not bars: a cell holding "b:Tin:5" adds one.
             Read(zdo, Scratch);
             int bars = 0;
-            for (int i = 0; i < _n; i++)
+            for (int i = 0; i < _cellCount; i++)
             {
                 if (IsBar(Scratch[i]))
                 {
@@ -179,10 +179,10 @@ namespace JALVATOR.SmelterChests
 
         internal static int Head(ZDO zdo)
         {
-            _n = CountFor(zdo);
-            // A stored head outside 0.._n-1 is clamped into range; with none stored, the front
+            _cellCount = CountFor(zdo);
+            // A stored head outside 0.._cellCount-1 is clamped into range; with none stored, the front
             // search starts at cell 0.
-            return Mathf.Clamp(zdo.GetInt(HeadKey, 0), 0, _n - 1);
+            return Mathf.Clamp(zdo.GetInt(HeadKey, 0), 0, _cellCount - 1);
         }
 
         // The ring slot `k` steps after the front slot.
@@ -190,7 +190,7 @@ namespace JALVATOR.SmelterChests
         {
             // Wraps around the ring: with 10 cells and head 8, k = 3 gives cell 1. Callers keep
             // head in range and head + k non-negative, so the result is a valid index.
-            return (head + k) % _n;
+            return (head + k) % _cellCount;
         }
 
         // == Cells in queue order ==
@@ -200,7 +200,7 @@ namespace JALVATOR.SmelterChests
         {
             // Scans from the head, so the first ore at or after it is the front even when empty or
             // bar cells sit between.
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _cellCount; k++)
             {
                 int i = At(head, k);
                 if (IsOre(cells[i]))
@@ -216,24 +216,24 @@ namespace JALVATOR.SmelterChests
         // nothing.
         internal static int NextEmpty(string[] cells, int head, int preferred)
         {
-            if (preferred >= 0 && preferred < _n && cells[preferred] == "")
+            if (preferred >= 0 && preferred < _cellCount && cells[preferred] == "")
             {
                 return preferred;
             }
             // `last` is the ring offset of the last ore, -1 when there is none, so the search
             // below then starts at the head itself.
             int last = -1;
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _cellCount; k++)
             {
                 if (IsOre(cells[At(head, k)]))
                 {
                     last = k;
                 }
             }
-            // Tries offsets last+1 through last+_n, so every cell is checked once. For 10 cells,
+            // Tries offsets last+1 through last+_cellCount, so every cell is checked once. For 10 cells,
             // head 2 and the last ore at offset 3 (cell 5), cell 6 is tried first, then 7 and on
             // round to 5, so a new ore lands at the back of the ring order.
-            for (int k = 1; k <= _n; k++)
+            for (int k = 1; k <= _cellCount; k++)
             {
                 int i = At(head, last + k);
                 if (cells[i] == "")
@@ -249,11 +249,11 @@ namespace JALVATOR.SmelterChests
         /// </summary>
         private static int FirstEmpty(string[] cells, int preferred)
         {
-            if (preferred >= 0 && preferred < _n && cells[preferred] == "")
+            if (preferred >= 0 && preferred < _cellCount && cells[preferred] == "")
             {
                 return preferred;
             }
-            for (int i = 0; i < _n; i++)
+            for (int i = 0; i < _cellCount; i++)
             {
                 if (cells[i] == "")
                 {
@@ -280,7 +280,7 @@ namespace JALVATOR.SmelterChests
             bool consistent = true;
             // First pass walks the ore cells in ring order and compares each with the queue entry
             // at the same position; more ores than queue entries fails the ore < queueSize test.
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _cellCount; k++)
             {
                 int i = At(head, k);
                 if (IsOre(Scratch[i]))
@@ -301,7 +301,7 @@ namespace JALVATOR.SmelterChests
             }
 
             ore = 0;
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _cellCount; k++)
             {
                 int i = At(head, k);
                 if (IsOre(Scratch[i]))
@@ -370,7 +370,7 @@ namespace JALVATOR.SmelterChests
             // are kept behind the grid's ores.
             int had = 0;
             string[] stored = zdo.GetString(CellsKey, "").Split(',');
-            for (int i = 0; i < _n && i < stored.Length; i++)
+            for (int i = 0; i < _cellCount && i < stored.Length; i++)
             {
                 if (IsOre(stored[i]))
                 {
@@ -388,7 +388,7 @@ namespace JALVATOR.SmelterChests
             // in ring order from the head, then the entries without a cell, and s_queued becomes
             // their number.
             int n = 0;
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _cellCount; k++)
             {
                 int i = At(head, k);
                 if (IsOre(cells[i]))
@@ -467,7 +467,7 @@ namespace JALVATOR.SmelterChests
                 Write(zdo, Scratch);
                 // The head moves to the cell after the emptied one, wrapping: with 10 cells,
                 // emptying cell 9 sets head 0. If no ore remains anywhere, the head is 0 instead.
-                zdo.Set(HeadKey, FrontCell(Scratch, 0) < 0 ? 0 : (_smeltedCell + 1) % _n);
+                zdo.Set(HeadKey, FrontCell(Scratch, 0) < 0 ? 0 : (_smeltedCell + 1) % _cellCount);
             }
         }
 
@@ -503,12 +503,12 @@ namespace JALVATOR.SmelterChests
             // Each bar becomes its own "b:prefab:1" cell; bars never join an existing stack here.
             // With count 3, preferred cell 4 empty and cells 0 and 1 empty, cells 4, 0 and 1 fill
             // and 0 is returned.
-            if (preferred >= 0 && preferred < _n && cells[preferred] == "" && left > 0)
+            if (preferred >= 0 && preferred < _cellCount && cells[preferred] == "" && left > 0)
             {
                 cells[preferred] = Bar(prefab, 1);
                 left--;
             }
-            for (int i = 0; i < _n && left > 0; i++)
+            for (int i = 0; i < _cellCount && left > 0; i++)
             {
                 if (cells[i] == "")
                 {
@@ -527,8 +527,8 @@ namespace JALVATOR.SmelterChests
             Read(zdo, Scratch);
             // The given cell is used only if it still holds the key; otherwise the search runs
             // from the last cell down, so the highest-numbered matching cell is chosen.
-            int source = cell >= 0 && cell < _n && Key(Scratch[cell]) == key ? cell : -1;
-            for (int i = _n - 1; i >= 0 && source < 0; i--)
+            int source = cell >= 0 && cell < _cellCount && Key(Scratch[cell]) == key ? cell : -1;
+            for (int i = _cellCount - 1; i >= 0 && source < 0; i--)
             {
                 if (Key(Scratch[i]) == key)
                 {
@@ -559,7 +559,7 @@ namespace JALVATOR.SmelterChests
             int taken = 0;
             // Drains matching cells from cell 0 upward until max is reached; with max 4 and cells
             // "b:Tin:3" then "b:Tin:2", the first empties and the second keeps 1.
-            for (int i = 0; i < _n && taken < max; i++)
+            for (int i = 0; i < _cellCount && taken < max; i++)
             {
                 if (Key(Scratch[i]) != key)
                 {
@@ -585,7 +585,7 @@ namespace JALVATOR.SmelterChests
             Read(zdo, Scratch);
             // Fails without writing when the cell is out of range or no longer holds that exact
             // ore, for example after Reconcile rewrote it.
-            if (cell < 0 || cell >= _n || Scratch[cell] != "o:" + old)
+            if (cell < 0 || cell >= _cellCount || Scratch[cell] != "o:" + old)
             {
                 return false;
             }
@@ -605,7 +605,7 @@ namespace JALVATOR.SmelterChests
             Read(zdo, Scratch);
             // Does nothing for out-of-range or equal cells, an amount of 0 or less, or a source
             // whose key no longer matches.
-            if (from < 0 || from >= _n || to < 0 || to >= _n || from == to || amount <= 0 || Key(Scratch[from]) != key)
+            if (from < 0 || from >= _cellCount || to < 0 || to >= _cellCount || from == to || amount <= 0 || Key(Scratch[from]) != key)
             {
                 return;
             }
@@ -649,7 +649,7 @@ namespace JALVATOR.SmelterChests
         {
             Read(zdo, Scratch);
             bool moved = false;
-            for (int i = 0; i < _n; i++)
+            for (int i = 0; i < _cellCount; i++)
             {
                 if (!IsBar(Scratch[i]))
                 {
@@ -690,7 +690,7 @@ namespace JALVATOR.SmelterChests
             Read(zdo, Scratch);
             // Each bar stack goes to StationStore.DropAt with its full count, one unit above the
             // furnace; ore cells stay. The grid is written even when it held no bars.
-            for (int i = 0; i < _n; i++)
+            for (int i = 0; i < _cellCount; i++)
             {
                 if (IsBar(Scratch[i]))
                 {

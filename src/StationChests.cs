@@ -247,8 +247,8 @@ internal static class StationChests
   private static Bounds LocalBounds(Transform root, bool footprintOnly = false)
   {
     var nonsolid = LayerMask.NameToLayer("piece_nonsolid");
-    var boundsOf = false;
-    // box stays a zero-size bounds at the origin when no collider qualifies; boundsOf marks
+    var seeded = false;
+    // box stays a zero-size bounds at the origin when no collider qualifies; seeded marks
     // whether the first corner has seeded it.
     var box = new Bounds();
     foreach (var collider in root.GetComponentsInChildren<Collider>())
@@ -298,10 +298,10 @@ internal static class StationChests
       {
         Vector3 at = new((corner & 1) == 0 ? min.x : max.x, (corner & 2) == 0 ? min.y : max.y, (corner & 4) == 0 ? min.z : max.z);
         var p = root.InverseTransformPoint(collider.transform.TransformPoint(at));
-        if (!boundsOf)
+        if (!seeded)
         {
           box = new Bounds(p, Vector3.zero);
-          boundsOf = true;
+          seeded = true;
         }
         else
           box.Encapsulate(p);
@@ -338,9 +338,9 @@ internal static class StationChests
       var lateral = Vector3.Cross(Vector3.up, axis);
       // The cast starts half a metre beyond the footprint edge, at the place's lateral spot, at a
       // fixed height of 0.525 in station space.
-      Vector3 out_ = shape.Center + axis * (reach + 0.5f) + lateral * place.Lateral;
-      out_.y = 0.525f;
-      var from = root.TransformPoint(out_);
+      Vector3 outside = shape.Center + axis * (reach + 0.5f) + lateral * place.Lateral;
+      outside.y = 0.525f;
+      var from = root.TransformPoint(outside);
       var toward = -root.TransformVector(axis);
       toward.y = 0f;
       toward.Normalize();
@@ -681,12 +681,12 @@ internal static class StationChests
   {
     if (Combined(smelter))
     {
-      var z0 = Zdo(smelter);
-      if (z0 == null) return null;
+      var zdo = Zdo(smelter);
+      if (zdo == null) return null;
       // Side.Door has the same value as Ore, and Input falls to the default, so both ask for the
       // input role here.
       var role = side switch { Side.Bars => RoleOut, Side.Fuel => RoleFuel, _ => RoleIn };
-      foreach (var place in ShapeOf(smelter, z0).OpeningPlaces)
+      foreach (var place in ShapeOf(smelter, zdo).OpeningPlaces)
         if ((place.Roles & role) != 0) return Raw(smelter, place.Index);
       return null;
     }
@@ -733,8 +733,8 @@ internal static class StationChests
     for (var i = 0; i < count; i++)
     {
       var container = hits[i] != null ? hits[i].GetComponentInParent<Container>() : null;
-      var cv = container != null && container.m_nview != null && container.m_nview.IsValid() ? container.m_nview.GetZDO() : null;
-      if (cv == null || !ChestPrefabs().Contains(cv.GetPrefab())) continue;
+      var chestZdo = container != null && container.m_nview != null && container.m_nview.IsValid() ? container.m_nview.GetZDO() : null;
+      if (chestZdo == null || !ChestPrefabs().Contains(chestZdo.GetPrefab())) continue;
       var ct = container.transform;
       // On the same floor, and square to the station within PlaceTurn.
       var offset = t.InverseTransformPoint(ct.position) - shape.Center;
@@ -744,7 +744,7 @@ internal static class StationChests
       var turn = Mathf.Abs(Mathf.DeltaAngle(ct.eulerAngles.y, t.eulerAngles.y)) % 90f;
       // More than 1.5 above or below the footprint centre counts as another floor.
       if (Mathf.Abs(offset.y) > 1.5f || Mathf.Min(turn, 90f - turn) > PlaceTurn) continue;
-      var chest = ChestSize(container.gameObject, cv.GetPrefab());
+      var chest = ChestSize(container.gameObject, chestZdo.GetPrefab());
       // The closest slot wins a chest that could be claimed by more than one.
       var bestIndex = -1;
       var bestScore = float.MaxValue;
@@ -756,17 +756,17 @@ internal static class StationChests
         normal.y = 0f;
         normal.Normalize();
         // reachOut is the chest's depth along the wall normal in its actual rotation: its width
-        // when it stands turned to the wall, its length when square. reachNote is its extent along
+        // when it stands turned to the wall, its length when square. reachAlong is its extent along
         // the wall.
         var reachOut = Mathf.Abs(Vector3.Dot(normal, ct.right)) * chest.x + Mathf.Abs(Vector3.Dot(normal, ct.forward)) * chest.z;
-        var reachNote = Mathf.Abs(Vector3.Dot(normal, ct.forward)) * chest.x + Mathf.Abs(Vector3.Dot(normal, ct.right)) * chest.z;
+        var reachAlong = Mathf.Abs(Vector3.Dot(normal, ct.forward)) * chest.x + Mathf.Abs(Vector3.Dot(normal, ct.right)) * chest.z;
         // wall measures how far the chest centre is from where a chest of that depth would stand
         // against the face.
         var wall = Mathf.Abs(Vector3.Dot(offset, axis) - (FaceAt(shape, place) + reachOut / 2 + Gap));
         var along = Vector3.Dot(offset, lateral);
         // across rebuilds a size in the convention LateralFor expects, so the chest's extent along
         // the wall lands in x for normal places and in z for sideways ones.
-        var across = place.Sideways ? new Vector3(reachOut, chest.y, reachNote) : new Vector3(reachNote, chest.y, reachOut);
+        var across = place.Sideways ? new Vector3(reachOut, chest.y, reachAlong) : new Vector3(reachAlong, chest.y, reachOut);
         // The lateral error accepts either the spot LateralFor computes or the raw opening spot,
         // whichever is closer.
         var side = Mathf.Min(Mathf.Abs(along - LateralFor(shape, place, across)), Mathf.Abs(along - place.Lateral));
@@ -1054,21 +1054,21 @@ internal static class StationChests
     for (var i = 0; i < count; i++)
     {
       var container = hits[i] != null ? hits[i].GetComponentInParent<Container>() : null;
-      var cv = container != null && container.m_nview != null && container.m_nview.IsValid() ? container.m_nview.GetZDO() : null;
+      var chestZdo = container != null && container.m_nview != null && container.m_nview.IsValid() ? container.m_nview.GetZDO() : null;
       // A container that the ghost itself sits under is skipped.
-      if (cv == null || !ChestPrefabs().Contains(cv.GetPrefab()) || ghost.transform.IsChildOf(container.transform)) continue;
+      if (chestZdo == null || !ChestPrefabs().Contains(chestZdo.GetPrefab()) || ghost.transform.IsChildOf(container.transform)) continue;
       // A chest-only station does not snap to a chest that already feeds ore or takes bars
       // at another station.
       if (chestOnly && FeedsOreOrTakesBars(container)) continue;
       var t = container.transform;
       var turn = t.eulerAngles.y;
-      var chest = ChestSize(container.gameObject, cv.GetPrefab());
+      var chest = ChestSize(container.gameObject, chestZdo.GetPrefab());
       // The station is tried at the chest's yaw and its three quarter turns, each costing TurnCost
       // per quarter turn away from the ghost's heading. Example: ghost 0 and chest 100 give turns
       // 100, 190, 280 and 10, costing 0.3, 0.6, 0.3 and 0.
-      for (var b = 0; b < 4; b++)
+      for (var quarter = 0; quarter < 4; quarter++)
       {
-        var chestTurn = turn + b * 90f;
+        var chestTurn = turn + quarter * 90f;
         // Turning away from the ghost's own heading costs a little.
         var cost = TurnCost * Mathf.Round(Mathf.Abs(Mathf.DeltaAngle(chestTurn, look)) / 90f);
         var rotation = Quaternion.Euler(0f, chestTurn, 0f);

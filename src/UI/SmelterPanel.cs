@@ -888,7 +888,7 @@ namespace JALVATOR.SmelterChests.UI
             }
 
             string content = index < _count ? ShownCells[index] : null;
-            bool descended = index < _count && !ShownFlight[index];
+            bool settled = index < _count && !ShownFlight[index];
 
             int done = 0;
 
@@ -904,7 +904,7 @@ namespace JALVATOR.SmelterChests.UI
 
                     done = Feeder.PutOre(_smelter, player, from, item, index) ? 1 : 0;
                 }
-                else if (descended && StationCells.IsOre(content) && StationCells.PrefabOf(content) != item.m_dropPrefab.name)
+                else if (settled && StationCells.IsOre(content) && StationCells.PrefabOf(content) != item.m_dropPrefab.name)
                 {
                     done = Feeder.Replace(_smelter, player, from, item, index, StationCells.PrefabOf(content)) ? 1 : 0;
                 }
@@ -1098,13 +1098,13 @@ namespace JALVATOR.SmelterChests.UI
 
             // Start is only offered with ore queued, auto-start off and the station not running;
             // in any other state the start window is cleared at once.
-            bool humorable = queue > 0 && !autoOn && !running;
-            if (!humorable)
+            bool startable = queue > 0 && !autoOn && !running;
+            if (!startable)
             {
                 _startUntil = 0f;
             }
 
-            bool held = humorable && Time.unscaledTime < _startUntil;
+            bool held = startable && Time.unscaledTime < _startUntil;
 
             _auto.Check.enabled = autoOn;
             _auto.Label.text = Translations.Text("$jalvator_sw_autostart");
@@ -1112,12 +1112,12 @@ namespace JALVATOR.SmelterChests.UI
             _keep.Check.enabled = keepOn;
             _keep.Label.text = Translations.Text("$jalvator_sw_keep");
 
-            _start.interactable = humorable && !held;
+            _start.interactable = startable && !held;
             SetLabel(_start, Translations.Text("$jalvator_sw_start"), _start.interactable ? 1f : 0.35f);
 
             // The waiting status appears when start is on offer and was not clicked in the last
             // few seconds.
-            ShowStatus(smelter, zdo, queue, humorable && !held);
+            ShowStatus(smelter, zdo, queue, startable && !held);
         }
 
         private static void RefreshCompact(Smelter smelter, ZDO zdo)
