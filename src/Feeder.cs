@@ -201,13 +201,13 @@ namespace JALVATOR.SmelterChests
 
         // ------------------------------------------------------------------ cells
 
-        private static readonly string[] Real = new string[60];
+        private static readonly string[] Real = new string[StationCells.MaxCount];
         /// <summary>
         /// Scratch arrays that each OreRoom call overwrites. Cell indexes up to CountFor(zdo) - 1
-        /// must fit within their 60 entries.
+        /// must fit within their StationCells.MaxCount entries.
         /// </summary>
-        private static readonly string[] Shown = new string[60];
-        private static readonly bool[] ShownInFlight = new bool[60];
+        private static readonly string[] Shown = new string[StationCells.MaxCount];
+        private static readonly bool[] ShownInFlight = new bool[StationCells.MaxCount];
 
         /// <summary>
         /// The stored cells, brought in line with the owner's queue: when the ore cells do not
@@ -296,7 +296,7 @@ namespace JALVATOR.SmelterChests
             int empty = 0;
             // Counts empty cells in the shown view, with overlays and predicted ore included, over
             // the station's cell count.
-            for (int i = StationCells.CountFor(zdo), k = 0; k < i; k++) if (Shown[k] == "") empty++;
+            for (int count = StationCells.CountFor(zdo), k = 0; k < count; k++) if (Shown[k] == "") empty++;
             // The smaller of the empty shown cells and the queue room. Example: 2 empty cells with
             // m_maxOre 10 and a predicted queue of 9 gives 1.
             return Mathf.Min(empty, Mathf.Max(0, smelter.m_maxOre - QueueSize(smelter, zdo)));

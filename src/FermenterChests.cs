@@ -169,7 +169,7 @@ namespace JALVATOR.SmelterChests
                 // The yaw difference is folded into 0–90, so the chest must sit within 15° of a
                 // quarter turn: 100° folds to 10 and passes, while 45° fails.
                 float turn = Mathf.Abs(Mathf.DeltaAngle(t.eulerAngles.y, root.eulerAngles.y)) % 90f;
-                if (Mathf.Min(turn, 90f - turn) > 15f)
+                if (Mathf.Min(turn, 90f - turn) > StationChests.PlaceTurn)
                 {
                     continue;
                 }
@@ -182,7 +182,7 @@ namespace JALVATOR.SmelterChests
                 if (top)
                 {
                     // On top of the fermenter, centred.
-                    if (across > 0.25f || Mathf.Abs(inFermenter.y - lid.y) > 0.15f)
+                    if (across > StationChests.PlaceTolerance || Mathf.Abs(inFermenter.y - lid.y) > 0.15f)
                     {
                         continue;
                     }
@@ -199,12 +199,12 @@ namespace JALVATOR.SmelterChests
                     // The chest's depth along the fermenter's forward axis: its width when it is
                     // turned a quarter, its depth when it is straight.
                     float back = Mathf.Abs(Vector3.Dot(root.forward, t.right)) * size.x + Mathf.Abs(Vector3.Dot(root.forward, t.forward)) * size.z;
-                    if (across <= 0.25f && Mathf.Abs(bottom) <= 0.15f)
+                    if (across <= StationChests.PlaceTolerance && Mathf.Abs(bottom) <= 0.15f)
                     {
                         // Right underneath, its top at the fermenter's base.
                         error = across + Mathf.Abs(bottom);
                     }
-                    else if (Mathf.Abs(inFermenter.x) <= 0.25f && Mathf.Abs(inFermenter.z - (_front + Gap + back / 2f)) <= 0.25f && Mathf.Abs(t.position.y - StationChests.GroundAt(fermenter, t.position)) <= 0.35f)
+                    else if (Mathf.Abs(inFermenter.x) <= StationChests.PlaceTolerance && Mathf.Abs(inFermenter.z - (_front + Gap + back / 2f)) <= StationChests.PlaceTolerance && Mathf.Abs(t.position.y - StationChests.GroundAt(fermenter, t.position)) <= StationChests.PlaceHeight)
                     {
                         // Starting at 1 makes a front chest always lose to one underneath, which
                         // scores at most 0.25 + 0.15 = 0.4. A front chest must be centred, sit

@@ -166,19 +166,19 @@ internal static class StationChests
     if (shape.MergedInput)
     {
       // 0 = ore, 1 = fuel, 2 = bars, 3 = shared input; Place.Index is the side it fills
-      FourPlaces[0] = new Place { Index = 3, Roles = 3, Axis = shape.Ore, Lateral = (shape.OreLateral + shape.FuelLateral) / 2f };
+      FourPlaces[0] = new Place { Index = 3, Roles = RoleIn | RoleFuel, Axis = shape.Ore, Lateral = (shape.OreLateral + shape.FuelLateral) / 2f };
       // The two sideways places stand side by side on the ore wall, each chest turned a quarter
       // turn. LateralFor spreads their lateral spots so both fit.
-      FourPlaces[1] = new Place { Index = 0, Roles = 1, Axis = shape.Ore, Lateral = shape.OreLateral, Sideways = true };
-      FourPlaces[2] = new Place { Index = 1, Roles = 2, Axis = shape.Ore, Lateral = shape.FuelLateral, Sideways = true };
-      FourPlaces[3] = new Place { Index = 2, Roles = 4, Axis = shape.Front, Lateral = shape.BarsLateral };
+      FourPlaces[1] = new Place { Index = 0, Roles = RoleIn, Axis = shape.Ore, Lateral = shape.OreLateral, Sideways = true };
+      FourPlaces[2] = new Place { Index = 1, Roles = RoleFuel, Axis = shape.Ore, Lateral = shape.FuelLateral, Sideways = true };
+      FourPlaces[3] = new Place { Index = 2, Roles = RoleOut, Axis = shape.Front, Lateral = shape.BarsLateral };
       return FourPlaces;
     }
     // 0 = ore, 1 = fuel, 2 = bars; Place.Index is the side it fills
-    ThreePlaces[0] = new Place { Index = 0, Roles = 1, Axis = shape.Ore, Lateral = shape.OreLateral };
+    ThreePlaces[0] = new Place { Index = 0, Roles = RoleIn, Axis = shape.Ore, Lateral = shape.OreLateral };
     // Fuel gets its own wall here, because Ore and Fuel differ whenever MergedInput is false.
-    ThreePlaces[1] = new Place { Index = 1, Roles = 2, Axis = shape.Fuel, Lateral = shape.FuelLateral };
-    ThreePlaces[2] = new Place { Index = 2, Roles = 4, Axis = shape.Front, Lateral = shape.BarsLateral };
+    ThreePlaces[1] = new Place { Index = 1, Roles = RoleFuel, Axis = shape.Fuel, Lateral = shape.FuelLateral };
+    ThreePlaces[2] = new Place { Index = 2, Roles = RoleOut, Axis = shape.Front, Lateral = shape.BarsLateral };
     return ThreePlaces;
   }
 

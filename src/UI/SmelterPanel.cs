@@ -39,7 +39,7 @@ namespace JALVATOR.SmelterChests.UI
         /// Upper bound on queue cells; Cells and Heat hold one extra entry past this for the fuel
         /// cell.
         /// </summary>
-        private const int MaxCells = 60;
+        private const int MaxCells = StationCells.MaxCount;
 
         private const string Name = "JALVATOR_SmelterChests";
 
