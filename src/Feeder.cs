@@ -513,11 +513,11 @@ namespace JALVATOR.SmelterChests
         /// </summary>
         internal static string LoadedKind(Smelter smelter, ZDO zdo)
         {
-            string k = StationOutput.Loaded(zdo);
+            string loaded = StationOutput.Loaded(zdo);
             SentAdds s = Sent(zdo);
             // The owner's value comes first; the first sent ore is used only while the owner
             // reports nothing loaded.
-            return k != null ? k : (s != null && s.Ore.Count > 0 ? s.Ore[0] : null);
+            return loaded != null ? loaded : (s != null && s.Ore.Count > 0 ? s.Ore[0] : null);
         }
         internal static void TakeIn(Smelter smelter, Player player, string prefab, int amount, Destination to, Vector2i pos)
         {

@@ -596,14 +596,13 @@ namespace JALVATOR.SmelterChests.UI
         /// </summary>
         private static void PutGhost(int index)
         {
-            Ghost lifted = _ghost;
-            if (index == lifted.Cell || lifted.Key == FuelKey || index >= _count)
+            if (index == _ghost.Cell || _ghost.Key == FuelKey || index >= _count)
             {
                 DropGhost();
                 return;
             }
 
-            SmelterState.RequestMove(_smelter, lifted.Cell, lifted.Key, index, lifted.Amount);
+            SmelterState.RequestMove(_smelter, _ghost.Cell, _ghost.Key, index, _ghost.Amount);
             DropGhost();
         }
 
@@ -670,25 +669,23 @@ namespace JALVATOR.SmelterChests.UI
         /// </summary>
         private static void TakeGhost(Player player, int amount, Feeder.Destination to, Vector2i pos)
         {
-            Ghost ghost = _ghost;
-
-            if (ghost.Key == FuelKey)
+            if (_ghost.Key == FuelKey)
             {
                 Feeder.TakeFuel(_smelter, player, amount, to, pos);
             }
-            else if (ghost.Cell < 0)
+            else if (_ghost.Cell < 0)
             {
                 // A gathered stack names no cell.
 
-                Feeder.TakeAll(_smelter, player, ghost.Key, amount, to, pos);
+                Feeder.TakeAll(_smelter, player, _ghost.Key, amount, to, pos);
             }
             else
             {
-                string content = ShownCells[ghost.Cell];
+                string content = ShownCells[_ghost.Cell];
 
                 // The queue may have shifted under the lift, so the cell is only trusted while it still holds the same kind.
 
-                Feeder.Take(_smelter, player, ghost.Cell, StationCells.Key(content) == ghost.Key ? content : ghost.Key + ":" + amount, amount, to, pos);
+                Feeder.Take(_smelter, player, _ghost.Cell, StationCells.Key(content) == _ghost.Key ? content : _ghost.Key + ":" + amount, amount, to, pos);
             }
         }
 
