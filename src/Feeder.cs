@@ -468,9 +468,9 @@ namespace JALVATOR.SmelterChests
             // A lone item in the player's own bag frees its grid slot when removed, so the old ore
             // can go back to that position and needs no room check. Example: a single ore at (2,1)
             // is swapped, and the returned ore is placed at (2,1).
-            bool full = item.m_stack == 1 && inventory == player.GetInventory();
+            bool lone = item.m_stack == 1 && inventory == player.GetInventory();
             Vector2i pos = item.m_gridPos;
-            if (!full && !player.GetInventory().CanAddItem(oldPrefab, 1))
+            if (!lone && !player.GetInventory().CanAddItem(oldPrefab, 1))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_noroom");
                 return false;
@@ -479,7 +479,7 @@ namespace JALVATOR.SmelterChests
             // Both names can match the owner's answer. Refund makes the first delivery end the
             // request; if no answer comes in time, Tick gives back the new ore that was taken.
             Requests.Add(new Request { Id = zdo.m_uid, Prefabs = new[] { old, prefab }, Amount = 1,
-                Time = Time.time, Refund = prefab, RefundAmount = 1, To = full ? Destination.Cell : Destination.Bag, Pos = pos });
+                Time = Time.time, Refund = prefab, RefundAmount = 1, To = lone ? Destination.Cell : Destination.Bag, Pos = pos });
             // Shown only while the cell still holds the old ore.
             Show(zdo, cell, "o:" + old, "o:" + prefab);
             SmelterState.RequestReplace(smelter, cell, old, prefab);

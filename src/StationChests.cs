@@ -788,26 +788,26 @@ internal static class StationChests
   // The hover line listing which chests are attached.
   internal static string Describe(Component smelter)
   {
-    var footer = Translations.Text("$jalvator_sw_chests");
+    var line = Translations.Text("$jalvator_sw_chests");
     if (Combined(smelter))
     {
       var zdo = Zdo(smelter);
       var places = zdo != null ? ShapeOf(smelter, zdo).OpeningPlaces : null;
       // A combined station with at most one place shows a single mark without role words.
       if (places == null || places.Length <= 1)
-        return (Attached(smelter, Side.Ore) != null ? Yes : No) + footer;
+        return (Attached(smelter, Side.Ore) != null ? Yes : No) + line;
       for (var i = 0; i < places.Length; i++)
-        footer += (i == 0 ? ": " : ", ") + (Raw(smelter, places[i].Index) != null ? Yes : No) + RoleWords(smelter, places[i].Roles);
-      return footer;
+        line += (i == 0 ? ": " : ", ") + (Raw(smelter, places[i].Index) != null ? Yes : No) + RoleWords(smelter, places[i].Roles);
+      return line;
     }
     // Other stations always list ore, fuel and bars, where ore and fuel also count the shared
     // input chest through Attached.
     for (var i = 0; i < 3; i++)
     {
       var role = Translations.Text(i == 0 ? "$jalvator_sw_roleore" : i == 1 ? "$jalvator_sw_rolefuel" : "$jalvator_sw_rolebars");
-      footer += (i == 0 ? ": " : ", ") + (Attached(smelter, (Side)i) != null ? Yes : No) + role;
+      line += (i == 0 ? ": " : ", ") + (Attached(smelter, (Side)i) != null ? Yes : No) + role;
     }
-    return footer;
+    return line;
   }
 
   private static string RoleWords(Component station, int roles)

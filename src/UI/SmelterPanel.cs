@@ -398,14 +398,14 @@ namespace JALVATOR.SmelterChests.UI
             bool dragging = gui != null && gui.m_dragItem != null;
             bool quick = Compat.MouseTweaksCompat.CtrlHeld() || Compat.MouseTweaksCompat.KeyHeld();
             // A double-click is the same cell clicked again within 0.35 s of the last click.
-            bool fast = index == _lastClickCell && Time.unscaledTime - _lastClickTime < DoubleClickTime;
+            bool doubleClick = index == _lastClickCell && Time.unscaledTime - _lastClickTime < DoubleClickTime;
 
             _lastClickCell = index;
             _lastClickTime = Time.unscaledTime;
 
             // A double-click while carrying a lifted stack gathers every cell of the same kind into it.
 
-            if (fast && dragging && _ghost != null && !quick && index < _count && Compat.MouseTweaksCompat.Installed())
+            if (doubleClick && dragging && _ghost != null && !quick && index < _count && Compat.MouseTweaksCompat.Installed())
             {
                 // Gathering needs a carried copy, a grid cell, no quick key and MouseTweaks
                 // present.
