@@ -1,4 +1,4 @@
-// One short test per job, through the plug-in as the host loads it into the stand-in world.
+// Tests of each feature, through the plug-in as the host loads it into the stand-in world.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public sealed class JobTests : IDisposable
+public sealed class PluginTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "smelterchests-tests-" + Guid.NewGuid().ToString("N"));
     private World _world;
